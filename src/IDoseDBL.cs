@@ -1,0 +1,45 @@
+using DM;
+using MathNet.Spatial.Euclidean;
+using System;
+using System.Windows.Media;
+using Usuals;
+
+namespace BL
+{
+  public interface IDoseDBL
+  {
+    event EventHandler<DoseLoadedEventArgs> DoseLoaded;
+
+    ImageSource GetDoseImage(CoordinateSystem _3D_to_pixel, double _width, double _height, IDose _dose);
+
+    double? GetDoseValue(Point3D _position3D, IDose _dose);
+
+    /// <summary>
+    /// Get <see cref="IVolumeCube"/> for <see cref="_dose"/>.
+    /// If <see cref="IVolumeCube"/> for <see cref="_dose"/> done not exist yet, it will create it.
+    /// </summary>
+    /// <param name="_dose"></param>
+    /// <returns></returns>
+    IVolumeCube GetVolumeCube(IDose _dose);
+
+    /// <summary>
+    /// Drops the cached cubes and the initialized flags for every dose of the plan.
+    /// </summary>
+    void ClearCache(IPlan _plan);
+
+    /// <summary>
+    /// True only if spacing, orientation, size, position, frame offsets and frame of reference all
+    /// match exactly.
+    /// </summary>
+    bool EqualGeometry(IDose _dose0, IDose _dose1);
+
+    /// <summary>
+    /// Return true, if dose <see cref="_dose"/> is initialized (read for use); false otherwise.
+    /// </summary>
+    /// <param name="_dose"></param>
+    /// <returns></returns>
+    bool IsDoseInitialized(IDose _dose);
+    
+    void CancelInitialization(IDose _dose);
+  }
+}
