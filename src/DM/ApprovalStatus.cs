@@ -1,0 +1,12 @@
+namespace DM
+{
+    /// <summary>
+    /// DICOM Approval Status.
+    /// </summary>
+    public enum ApprovalStatus
+    {
+        UNAPPROVED,
+        APPROVED,
+        REJECTED,
+    }
+}

@@ -1,0 +1,11 @@
+namespace DM
+{
+    /// <summary>
+    /// DICOM Beam Type.
+    /// </summary>
+    public enum BeamType
+    {
+        STATIC,
+        DYNAMIC,
+    }
+}

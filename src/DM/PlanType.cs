@@ -1,0 +1,11 @@
+namespace DM
+{
+    /// <summary>
+    /// Kind of plan by its content.
+    /// </summary>
+    public enum PlanType
+    {
+        External,
+        Brachy,
+    }
+}

@@ -1,0 +1,14 @@
+namespace DM
+{
+    /// <summary>
+    /// DICOM Radiation Type.
+    /// </summary>
+    public enum RadiationType
+    {
+        PHOTON,
+        ELECTRON,
+        NEUTRON,
+        PROTON,
+        ION,
+    }
+}
