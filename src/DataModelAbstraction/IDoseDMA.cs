@@ -1,0 +1,9 @@
+namespace DataModelAbstraction
+{
+    /// <summary>
+    /// Database record of a stored dose (table Doses).
+    /// </summary>
+    public interface IDoseDMA
+    {
+    }
+}

@@ -1,0 +1,9 @@
+namespace DataModelAbstraction
+{
+    /// <summary>
+    /// Database record of a stored source file (table Files).
+    /// </summary>
+    public interface IFileDMA
+    {
+    }
+}
