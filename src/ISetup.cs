@@ -80,7 +80,7 @@ namespace BL {
         string GetDbConnectionString();
 
         bool GetDoNotShowDbProblemWindow();
-        void SetDoNotShowDbProblemWindow(bool _can_show);
+        void SetDoNotShowDbProblemWindow(bool _do_not_show);
 
         bool GetUseAdditionalAbsoluteYAxis();
     }

@@ -64,7 +64,7 @@ namespace BL
         /// Validates a key and computer key pair rather than activating, and logs the outcome as a
         /// user action.
         /// </summary>
-        public bool SetAndValidateLicense(string _activation_key, string _computer_key, ISetupDM _setup_dm)
+        public bool SetAndValidateLicense(string _computer_key, string _activation_key, ISetupDM _setup_dm)
         {
             LicenseManagerResponse lastRespond;
 

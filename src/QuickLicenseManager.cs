@@ -68,7 +68,7 @@ namespace BL
 
 			// The response is derived from the server message text even when activation failed, so
 			// callers get a reason.
-			_respond = GetStatus(msg);
+			_respond = GetStatus(activation_message);
 			if (res)
 			{
 				// Keys are stored only after successful validation, and before UpdateKeys so the
@@ -173,7 +173,7 @@ namespace BL
 			{
 				throw;
 			}
-			return !result;
+			return result;
 		}
 
 		public bool IsPermanentLicense()

@@ -237,9 +237,9 @@ namespace BL
       return Setup.GetDoNotShowDbProblemWindow();
     }
 
-    public void SetDoNotShowDbProblemWindow(bool _can_show) 
+    public void SetDoNotShowDbProblemWindow(bool _do_not_show)
     {
-      Setup.SetDoNotShowDbProblemWindow(_can_show);
+      Setup.SetDoNotShowDbProblemWindow(_do_not_show);
     }
     #endregion
     #region Methods
