@@ -46,5 +46,25 @@ namespace DM
         /// Adds a DVH; it is then in the plan's DVHs. False when the plan has one for the ROI already.
         /// </summary>
         bool AddDVH(IDVH _dvh, IROI _roi, IPlan _plan);
+
+        /// <summary>
+        /// Adds a patient; false when it is there already.
+        /// </summary>
+        bool AddPatient(IPatient _patient);
+
+        /// <summary>
+        /// Adds a frame of reference; false when it is there already.
+        /// </summary>
+        bool AddFrameOfReference(IFrameOfReference _frame_of_reference);
+
+        /// <summary>
+        /// Adds a series, structure set, plan, dose or RT image and raises its Added event; false when it is there already or of another kind.
+        /// </summary>
+        bool AddObject(IDataCommon _object);
+
+        /// <summary>
+        /// Removes a series, structure set, plan (with its DVHs), dose or RT image and raises its Removed event; false when it is not there.
+        /// </summary>
+        bool RemoveObject(IDataCommon _object);
     }
 }

@@ -50,7 +50,7 @@ namespace DM
         IStructureSet StructureSet { get; }
 
         /// <summary>
-        /// The doses of the plan as a whole.
+        /// The doses that refer to the plan: plan doses and beam doses (beam doses are also on their beams).
         /// </summary>
         IEnumerable<IDose> Doses { get; }
 
