@@ -155,8 +155,7 @@ namespace Pop
             }
             catch (DicomFileException ex)
             {
-                Logger.Info("Skipped, not a readable DICOM file: " + full_path);
-                Logger.Info(ex);
+                Logger.Info("Skipped, not a readable DICOM file: " + full_path + " (" + ex.Message + ")");
                 _loading_informations?.AddFileSkipped();
                 AddProgressState(_action);
                 return;
