@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using DM;
 using MathNet.Spatial.Euclidean;
 using Usuals;
+using EventTools = Usuals.EventTools;
 using System.Threading;
 
 namespace BL

@@ -1,6 +1,7 @@
 using DM;
 using System.Threading.Tasks;
 using Usuals;
+using EventTools = Usuals.EventTools;
 using System.Threading;
 
 namespace BL
