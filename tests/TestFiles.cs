@@ -77,6 +77,12 @@ namespace BL.Tests
             return (paths, uids);
         }
 
+        /// <summary>A box ROI: the square from (_x0, _y0) to (_x1, _y1) on every z.</summary>
+        public static Roi BoxRoi(int _number, string _name, string _type, double[] _z, double _x0, double _y0, double _x1, double _y1)
+        {
+            return new Roi(_number, _name, _type, _z.Select(z => (z, new[] { _x0, _y0, _x1, _y0, _x1, _y1, _x0, _y1 })).ToArray());
+        }
+
         /// <summary>An RT Structure Set on a series; each contour references the image whose z is nearest.</summary>
         public static (string Path, string Uid) WriteStructureSet(string _folder, Study _study, string _series_uid, string[] _image_uids,
             double[] _image_z, Roi[] _rois, string _label = "SS1")
