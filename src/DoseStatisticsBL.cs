@@ -56,13 +56,13 @@ namespace BL
                     return false;
                 else
                 {
-                    // Coverage is true as soon as any single contour lies fully in the dose
-                    // volume, not only when every contour does.
+                    // Coverage is true only when every contour lies fully in the dose volume.
                     foreach (var contour in _roi.ContoursList)
                     {
-                        if (PlanBL.ArePositionsInDoseVolume(contour.Points, _plan))
-                            return true;
+                        if (!PlanBL.ArePositionsInDoseVolume(contour.Points, _plan))
+                            return false;
                     }
+                    return true;
                 }
             }
 
@@ -191,9 +191,9 @@ namespace BL
             {
                 int cumulative = (int)value;
                 // Each point is placed at the upper edge of its bin: with a bin size of 0.1 the
-                // third value sits at dose 0.3. The below-range bin at index -1 is the first
-                // value, so these doses do not add the lower bound.
-                double dose = ++bin_position * _dvh.BinSize;
+                // third value sits at dose 0.2. The below-range bin at index -1 is the first
+                // value (at dose 0), so these doses do not add the lower bound.
+                double dose = bin_position++ * _dvh.BinSize;
                 // With 1000 samples and 250 remaining above this bin, a scale of 100 gives 25
                 // percent.
                 double relative_volume = _scale* ((double)cumulative / (double)_dvh.SamplesCount);
