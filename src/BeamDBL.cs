@@ -15,6 +15,7 @@ namespace BL
         /// <param name="_data_factory">required data factory.</param>
         public BeamDBL(IDataFactory _data_factory)
         {
+            DataFactory = _data_factory;
         }
         #endregion
 
@@ -27,7 +28,7 @@ namespace BL
 
         public BeamTechniqueType GetBeamTechnique(IBeam _beam)
         {
-            return default(BeamTechniqueType);
+            return _beam.BeamTechnique;
         }
         #endregion
     }

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 
-using DM = DataModelAbstraction;
+using DM;
 
 namespace BL
 {

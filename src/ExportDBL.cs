@@ -102,7 +102,7 @@ namespace BL
       // Gives a yyyyMMdd folder prefix, for example 20240305_PatientName.
       string today = now_date.Year.ToString() + now_date.Month.ToString("00") + now_date.Day.ToString("00");
       // The {0} placeholder takes the patient folder name and {1} takes the file name.
-      string file_path_format = _output_path + "\\" + today + "_{0}" + "\\" + "{1}";
+      string file_path_format = _output_path + Path.DirectorySeparatorChar + today + "_{0}" + Path.DirectorySeparatorChar + "{1}";
       string folder_name_decoration_format = "{0}_";
       bool export_result = ExportPatientData(merged_data_common_dictionary, ss, file_path_format, folder_name_decoration_format, _name_not_available, _action);
 

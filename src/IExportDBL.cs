@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.ComponentModel;
 using BLCommon;
 using DM;
 
@@ -6,9 +7,15 @@ namespace BL
 {
   /// <summary>
   /// Provides services for export of planning assets and associated files. 
+  /// Property change notifications let the UI follow ExportInProgress.
   /// </summary>
-  public interface IExportDBL
+  public interface IExportDBL : INotifyPropertyChanged
   {
+    /// <summary>
+    /// True while an export runs.
+    /// </summary>
+    bool ExportInProgress { get; }
+
     /// <summary>
     /// This method exports planning asset and associated files to the destination provided
     /// </summary>
@@ -17,7 +24,7 @@ namespace BL
     /// <param name="_output_path">Root output path for the exported files</param>
     /// <param name="_name_not_available">Default name when patient name not available</param>
     /// <param name="_action">Action object for status updates. Caller can pass null value</param>
-    /// <returns></returns>
+    /// <returns>False when the export did not complete</returns>
     bool Export(IList<IPlan> _plan_list, Dictionary<IPatient, HashSet<IDataCommon>> _data_common_dict, string _output_path, string _name_not_available, IAction _action);
 
     /// <summary>
