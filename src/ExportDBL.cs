@@ -81,8 +81,8 @@ namespace BL
       // Common data
 
       Dictionary<IPatient, HashSet<IDataCommon>> merged_data_common_dictionary = new Dictionary<IPatient, HashSet<IDataCommon>>();
-      // A null dictionary makes this return -1, which is still added to the total file count.
-      int total_file_number = MergeCommonData(_data_common_dict, merged_data_common_dictionary);
+      // A null dictionary adds no files (MergeCommonData returns -1 for it).
+      int total_file_number = _data_common_dict == null ? 0 : MergeCommonData(_data_common_dict, merged_data_common_dictionary);
 
       // Plan data
 
@@ -148,13 +148,13 @@ namespace BL
         {
           if (folder_name_decorator == 1)
           {
-            patient_name = _folder_name_decoration_format + patient_name_valid;
+            patient_name = _folder_name_decoration_format + EscapeBraces(patient_name_valid);
           }
 
           folder_name_decorator++;
 
-          // patient_name now holds the format string, so an earlier brace in the name would end up
-          // inside the format.
+          // patient_name now holds the format string; the braces of the name were doubled so that
+          // they stay literal.
           temp_folder_name = string.Format(patient_name, folder_name_decorator.ToString("00"));
 
           // If no valid name can be made, the whole patient is counted as processed and its folder
@@ -203,11 +203,12 @@ namespace BL
           }
 
           string source_path_last = _storage_services.GetFileName(source_path);
-          // The {0} left in the file name is swallowed by the outer string.Format, which leaves
-          // the name unchanged.
-          string file_name = _storage_services.GetFileNameWithoutExtension(source_path_last) + "{0}" + _storage_services.GetExtension(source_path_last);
+          // The {0} left in the file name passes the outer string.Format as it is (it is an
+          // argument there) and is filled by Copy; the braces of the names are doubled so that
+          // Copy's format keeps them.
+          string file_name = EscapeBraces(_storage_services.GetFileNameWithoutExtension(source_path_last)) + "{0}" + EscapeBraces(_storage_services.GetExtension(source_path_last));
 
-          string target_path = string.Format(_file_path_format, temp_folder_name, file_name);
+          string target_path = string.Format(_file_path_format, EscapeBraces(temp_folder_name), file_name);
           bool file_copied = _storage_services.Copy(source_path, target_path);
 
           if (!file_copied && _action != null)
@@ -452,6 +453,14 @@ namespace BL
       }
 
       return count;
+    }
+
+    /// <summary>
+    /// Doubles the braces of a name that goes into a format string.
+    /// </summary>
+    private static string EscapeBraces(string _name)
+    {
+      return _name.Replace("{", "{{").Replace("}", "}}");
     }
     #endregion utility
   }

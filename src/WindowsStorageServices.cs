@@ -19,7 +19,7 @@ namespace BL
             {
                 return false;
             }
-            FileInfo fi = new FileInfo(_destination_file_path_format);
+            FileInfo fi = new FileInfo(string.Format(_destination_file_path_format, ""));
 
             var directory = fi.Directory.FullName;
             if (!Directory.Exists(directory))
