@@ -181,8 +181,8 @@ namespace BL
       var zdir = _dose.OrientationRow.CrossProduct(_dose.OrientationColumn);
       // Half a pixel is subtracted so the origin lies on the corner of the first voxel, not on its
       // centre.
-      var row_offsetingDirectionHalfStep = 0.5 * _dose.PixelSpacingRow * _dose.OrientationRow.ToVector3D();
-      var column_offsetingDirectionHalfStep = 0.5 * _dose.PixelSpacingColumn * _dose.OrientationColumn.ToVector3D();
+      var row_offsetingDirectionHalfStep = 0.5 * _dose.PixelSpacingColumn * _dose.OrientationRow.ToVector3D();
+      var column_offsetingDirectionHalfStep = 0.5 * _dose.PixelSpacingRow * _dose.OrientationColumn.ToVector3D();
 
       // Each frame is shifted along the plane normal by its own grid offset, so the frames may be
       // unevenly spaced.

@@ -3,15 +3,25 @@ using MathNet.Spatial.Euclidean;
 using System;
 using System.Windows.Media;
 using Usuals;
+using BLCommon;
 
 namespace BL
 {
+  /// <summary>
+  /// Dose access: rendering, point sampling and per-dose caches.
+  /// </summary>
   public interface IDoseDBL
   {
     event EventHandler<DoseLoadedEventArgs> DoseLoaded;
 
+    /// <summary>
+    /// The coordinate system maps patient 3D space to pixels of a width by height image.
+    /// </summary>
     ImageSource GetDoseImage(CoordinateSystem _3D_to_pixel, double _width, double _height, IDose _dose);
 
+    /// <summary>
+    /// Null when no dose value exists at that position.
+    /// </summary>
     double? GetDoseValue(Point3D _position3D, IDose _dose);
 
     /// <summary>

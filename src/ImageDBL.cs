@@ -21,8 +21,8 @@ namespace BL
       try
       {
         zdir = _image.OrientationRow.CrossProduct(_image.OrientationColumn);
-        row_offsetingDirectionHalfStep = 0.5 * _image.PixelSpacingRow * _image.OrientationRow.ToVector3D();
-        column_offsetingDirectionHalfStep = 0.5 * _image.PixelSpacingColumn * _image.OrientationColumn.ToVector3D();
+        row_offsetingDirectionHalfStep = 0.5 * _image.PixelSpacingColumn * _image.OrientationRow.ToVector3D();
+        column_offsetingDirectionHalfStep = 0.5 * _image.PixelSpacingRow * _image.OrientationColumn.ToVector3D();
 
       }
       catch (System.Exception exc)

@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 
 using DM;
-using BL_Common;
+using BLCommon;
 using Usuals;
 using BaseMath;
 
@@ -235,10 +235,10 @@ namespace BL
             CoordinateSystem cs = GetClosestFrame(_3D_to_pixel, out error);
             if (cs != null)
             {
-                Plane plane = GetPlane(cs);
+                Plane plane = GetPlane(cs.Invert());
                 // Distance from the view origin to the plane of the matched frame, taken without
                 // sign.
-                distance = plane.AbsoluteDistanceTo(_3D_to_pixel.Origin);
+                distance = plane.AbsoluteDistanceTo(_3D_to_pixel.Invert().Origin);
             }
             else
                 LogManager.GetLogger().Error(error.ToString());
@@ -256,7 +256,7 @@ namespace BL
             }
 
             BitmapSource bitmapSource = null;
-            if (!_frameData.GetBitmapData(_windowCenter, _windowWidth, out bitmapSource, out _error))
+            if (!_frameData.GetBitmapData(_windowCenter, _windowWidth, out bitmapSource, out _error) || bitmapSource == null)
                 return null;
 
             //limits

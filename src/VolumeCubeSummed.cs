@@ -41,11 +41,46 @@ namespace BL
                 }
                 return null;
             }
+            set
+            {
+                // The summed cubes share one frame of reference, so each one is given it.
+                foreach (var vc in VolumeCubes)
+                {
+                    vc.FOR = value;
+                }
+            }
+        }
+
+        /// <summary>
+        /// A frame is added to every summed cube.
+        /// </summary>
+        public override void AddFrame(CoordinateSystem _position, IRawFrameID _frameID)
+        {
+            foreach (var vc in VolumeCubes)
+            {
+                vc.AddFrame(_position, _frameID);
+            }
         }
 
         public override ImageSource GetImageSource(CoordinateSystem _3D_to_pixel, double _width, double _height, IColorPallete _color_pallete)
         {
             return this.GetPalletedImageSource(_3D_to_pixel, _width, _height, _color_pallete);
+        }
+
+        /// <summary>
+        /// A sum has no stored frame to window, so the summed values are drawn in grey through the
+        /// palette path, over the cube's value range; the window is not applied.
+        /// </summary>
+        public override ImageSourceInfo GetImageSource(CoordinateSystem _3D_to_pixel, double _width, double _height, double WindowWidth, double WindowCenter)
+        {
+            ImageSource image_source = this.GetPalletedImageSource(_3D_to_pixel, _width, _height, new ColorPalleteDose { ColorPallete = ColorPalette.EGray });
+            return new ImageSourceInfo { ErrorCode = image_source == null ? ErrorCode.NoData : ErrorCode.None, ImageSource = image_source };
+        }
+
+        public override async Task<ImageSourceInfo> GetImageSourceAsync(CoordinateSystem _3D_to_pixel, double _width, double _height, double WindowWidth, double WindowCenter, bool _try_again)
+        {
+            ImageSource image_source = await this.GetPalletedImageSourceAsync(_3D_to_pixel, _width, _height, new ColorPalleteDose { ColorPallete = ColorPalette.EGray }, _try_again);
+            return new ImageSourceInfo { ErrorCode = image_source == null ? ErrorCode.NoData : ErrorCode.None, ImageSource = image_source };
         }
 
         /// <summary>
