@@ -3,6 +3,7 @@ using System.Windows.Media;
 using MathNet.Spatial.Euclidean;
 using System;
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using BLCommon;
 
 namespace BL {

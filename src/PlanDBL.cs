@@ -165,7 +165,7 @@ namespace BL
             var completed_referenced_count = 0;
             foreach ( var image in from x in structure_set_dm.ReferencedContourImages select x.Item2)
             {
-                if (image.CompletenessStateInterface.CompletenessState == CompletenessStateType.COMPLETE )
+                if (image?.CompletenessStateInterface.CompletenessState == CompletenessStateType.COMPLETE )
                 {
                     completed_referenced_count++;
                     continue;
@@ -647,7 +647,7 @@ namespace BL
             // If another isoline already has the same rounded value, the edited isoline is removed
             // instead of creating a duplicate. Two null values also match. The method still
             // returns true.
-            if (ContainsRoundedIsolineValue(_isoline_setup_dm, isoline_rounded_value))
+            if (ContainsRoundedIsolineValue(_isoline_setup_dm, isoline_rounded_value, _isoline_dm))
             {
                 _isoline_setup_dm.RemoveIsoline(_isoline_dm);
             }
@@ -853,11 +853,12 @@ namespace BL
                 foreach (var point in isobar.Points)
                 {
                     // Contour locations are in grid cells with X as the row and Y as the column.
-                    // They are swapped and divided by the slice size to get fractions from 0 to 1.
-                    // For example, with Width 200 and Height 100, location X=50, Y=100 maps to
-                    // (0.5, 0.5). The data coordinate system then turns those fractions into
-                    // patient coordinates.
-                    Point3D point3d = new Point3D(point.Location.Y / x_size, point.Location.X / y_size, 0);
+                    // They are swapped, moved half a cell (the data coordinate system starts at the
+                    // corner of the first cell, not its centre) and divided by the slice size to get
+                    // fractions from 0 to 1. For example, with Width 200 and Height 100, location
+                    // X=49.5, Y=99.5 maps to (0.5, 0.5). The data coordinate system then turns those
+                    // fractions into patient coordinates.
+                    Point3D point3d = new Point3D((point.Location.Y + 0.5) / x_size, (point.Location.X + 0.5) / y_size, 0);
                     Point3D trans_point = _raw_data_attributes.CoordinateSystem.Transform(point3d);
                     IsobarPoint ip = new IsobarPoint()
                     {
@@ -953,12 +954,13 @@ namespace BL
         /// </summary>
         /// <param name="_isoline_setup">The isoline setup.</param>
         /// <param name="_isoline_rounded_value">The isoline rounded value.</param>
+        /// <param name="_edited_isoline">The isoline being edited, which is not compared with itself.</param>
         /// <returns>
         ///   <c>true</c> if the specified IsolineSetupDM contains the rounded isoline value; otherwise, <c>false</c>.
         /// </returns>
-        private bool ContainsRoundedIsolineValue(IIsolineSetupDM _isoline_setup, double? _isoline_rounded_value)
+        private bool ContainsRoundedIsolineValue(IIsolineSetupDM _isoline_setup, double? _isoline_rounded_value, IIsolineDM _edited_isoline)
         {
-            return _isoline_setup.IsolinesList.Where(isoline =>
+            return _isoline_setup.IsolinesList.Where(isoline => isoline != _edited_isoline).Where(isoline =>
             {
                 // Covers two null values, and exact equality without rounding.
                 if ( isoline.Value == _isoline_rounded_value)
@@ -1121,8 +1123,8 @@ namespace BL
         /// </returns>
         private bool ValidateSeries(IPlan _plan, ISeries _series)
         {
-            // RTImage series are never accepted as the referenced series.
-            if (_series.Modality == "RTImage")
+            // A missing series and RT Image series are never accepted as the referenced series.
+            if (_series == null || _series.Modality == "RTIMAGE")
             {
                 return false;
             }
