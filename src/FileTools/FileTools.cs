@@ -1,0 +1,4 @@
+// PatientDBL.cs imports the FileTools namespace; nothing from it is used yet.
+namespace FileTools
+{
+}
