@@ -554,12 +554,12 @@ namespace BL
 
             // At the far edge or before the first pixel centre there is no neighbour to blend
             // with, so interpolation on that axis is turned off and the same pixel is read twice.
-            if (fX > frame_data.Width - 1 || fX < 0.0)
+            if (fX >= frame_data.Width - 1 || fX < 0.0)
             {
                 xInt1 = 0;
                 nX2 = nX;
             }
-            if (fY > frame_data.Height - 1 || fY < 0.0)
+            if (fY >= frame_data.Height - 1 || fY < 0.0)
             {
                 yInt1 = 0;
                 nY2 = nY;
