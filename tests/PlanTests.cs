@@ -60,6 +60,21 @@ namespace BL.Tests
         }
 
         [Fact]
+        public void GetReferencedSeries_SkipsAnRtImageSeries()
+        {
+            var study = TestFiles.NewStudy();
+            string plan_uid = TestFiles.NewUid();
+            var rt_image = TestFiles.WriteRtImage(mFolder, study, plan_uid, 1);
+            string rt_image_series = Dicom.DicomFile.Open(rt_image.Path).Dataset.GetString(Dicom.DicomTag.SeriesInstanceUID);
+            var structure_set = TestFiles.WriteStructureSet(mFolder, study, rt_image_series, new[] { rt_image.Uid }, new[] { 0.0 }, new TestFiles.Roi[0]);
+            TestFiles.WritePlan(mFolder, study, plan_uid, structure_set.Uid, new[] { new TestFiles.Beam(1, "AP") });
+            IDataModel model = DoseTests.Load(mFolder);
+            Assert.Equal("RTIMAGE", Assert.Single(model.GetPlans().Single().StructureSet.ReferencedSeries).Modality);
+
+            Assert.Null(mFactory.CreatePlanDBL(mFactory.CreateDoseDBL(mFactory), mFactory).GetReferencedSeries(model.GetPlans().Single()));
+        }
+
+        [Fact]
         public void PlanDose_UsedAsIs()
         {
             var loaded = Load();
