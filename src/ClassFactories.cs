@@ -38,3 +38,17 @@ namespace BL
         IFoldersBL CreateFoldersBL(ISetupBL _setup_bl, IDatabaseBL _database_bl);
     }
 }
+
+namespace BL
+{
+    /// <summary>
+    /// Creates the ROI calculation objects. The manager is handed the factory so it can create
+    /// services and updaters.
+    /// </summary>
+    public interface IBLRoiClassFactory
+    {
+        IRoiCalculationManager CreateRoiCalculationManager(IBLRoiClassFactory _bl_class_factory);
+        IRoiCalculationServices CreateRoiCalculationServices(IROI _roi);
+        IRoiUpdater CreateRoiUpdater(IROI _roi, IRoiCalculationServices _roi_calculation_services);
+    }
+}
