@@ -1,0 +1,102 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using DM;
+using Xunit;
+
+namespace BL.Tests
+{
+    public class FrameworkTests : IDisposable
+    {
+        private readonly string mFolder = Directory.CreateTempSubdirectory("fw").FullName;
+
+        public void Dispose()
+        {
+            Directory.Delete(mFolder, true);
+        }
+
+        /// <summary>
+        /// The framework as the start creates it, on a settings file whose watched changes go out at once.
+        /// </summary>
+        private DataFramework CreateFramework()
+        {
+            string settings = Path.Combine(mFolder, "settings.xml");
+            new Setup(settings).FolderRefreshTimeout = 0;
+            return new DataFramework(settings);
+        }
+
+        [Fact]
+        public void LicenceIsRefusedAndTheStateReadsSo()
+        {
+            DataFramework framework = CreateFramework();
+            ILicenseBL licence = framework.LicenseBL;
+
+            licence.InitializeSetupDM(framework.SetupDM);
+            Assert.False(licence.IsLicenseValid(framework.SetupDM));
+            Assert.Equal("server connection problem", licence.GetLicenseLogString(framework.SetupDM));
+            Assert.False(framework.SetupDM.IsLicenseServerAllowed);
+
+            Assert.False(licence.SetLicenseKey("ABCD-EFGH-IJKL", framework.SetupDM));
+            Assert.Equal("invalid key", licence.GetLicenseLogString(framework.SetupDM));
+            Assert.EndsWith("RequestTrial", licence.GetRegistrationFormURL());
+        }
+
+        [Fact]
+        public void LoadsWatchesAndStopsWithoutDatabase()
+        {
+            string data = Directory.CreateDirectory(Path.Combine(mFolder, "data")).FullName;
+            TestFiles.Patient patient = TestFiles.WritePatient(data);
+            DataFramework framework = CreateFramework();
+            var changed = new List<string>();
+            framework.PropertyChanged += (sender, e) => changed.Add(e.PropertyName);
+
+            Assert.False(framework.UseDatabase(mFolder));
+            Assert.True(framework.UnableToUseDatabase);
+            Assert.Contains(nameof(IDataFramework.UnableToUseDatabase), changed);
+
+            var loaded = new ManualResetEventSlim();
+            framework.GetDataModelPopulator(framework.DataModel).LoadingFromFoldersFinished += (sender, e) => loaded.Set();
+            framework.AddDirectoriesToDataModelAsync(new[] { data });
+            Assert.True(loaded.Wait(20000));
+            ISeries series = framework.DataModel.GetSeries().Single(s => s.Modality == "CT");
+            Assert.Equal(3, series.ObjectsCount);
+            Assert.Single(framework.DataModel.GetPlans());
+
+            // A file copied into the watched folder joins the model, a renamed one follows, a deleted one leaves.
+            string extra = TestFiles.WriteCtSeries(mFolder, patient.Study, patient.SeriesUid, 8, 8, new[] { 2.0, 2.0 }, new[] { 9.0 }, 3, (s, r, c) => 0).Paths[0];
+            File.Copy(extra, Path.Combine(data, "copy.dcm"));
+            Assert.True(SpinWait.SpinUntil(() => series.ObjectsCount == 4, 20000));
+            string moved = Path.Combine(data, "moved.dcm");
+            File.Move(patient.PlanPath, moved);
+            Assert.True(SpinWait.SpinUntil(() => framework.DataModel.GetPlans().SingleOrDefault()?.DataSourceInfoInterface.Sources.FirstOrDefault()?.Source == moved, 20000));
+            File.Delete(patient.CtPaths[0]);
+            Assert.True(SpinWait.SpinUntil(() => series.ObjectsCount == 3, 20000));
+
+            framework.StopAsync().Wait();
+            Assert.True(framework.IsStopping);
+            File.Delete(patient.CtPaths[1]);
+            Thread.Sleep(500);
+            Assert.Equal(3, series.ObjectsCount);
+        }
+
+        [Fact]
+        public void StartChecksTheLicenceFirstAndStops()
+        {
+            var start = new ProcessStartInfo("dotnet", $"\"{typeof(App.Program).Assembly.Location}\" --settings \"{Path.Combine(mFolder, "s.xml")}\" \"{mFolder}\"")
+            {
+                RedirectStandardOutput = true,
+                RedirectStandardInput = true,
+            };
+            using Process process = Process.Start(start);
+            string output = process.StandardOutput.ReadToEnd();
+            process.WaitForExit();
+
+            Assert.NotEqual(0, process.ExitCode);
+            Assert.Contains("Licence: server connection problem", output);
+            Assert.Contains("RequestTrial", output);
+        }
+    }
+}
