@@ -34,7 +34,7 @@ namespace BL.Tests
                 TestFiles.BoxRoi(2, "Flat", "ORGAN", new[] { 6.0 }, -20, -20, 20, 20));
             DataModelPopulator populator = Load(mFolder);
             IStructureSet structure_set = Assert.Single(populator.DataModel.GetStructureSets());
-            var factory = new RoiClassFactory();
+            var factory = new BLClassFactory();
             IStructuresetDBL structure_set_bl = new StructureSetDBL(factory.CreateRoiCalculationManager(factory));
             foreach (IROI roi in structure_set.ROIs)
             {
@@ -59,7 +59,7 @@ namespace BL.Tests
                 TestFiles.BoxRoi(2, "PTV", "PTV", Z, -10, -10, 10, 10), TestFiles.BoxRoi(3, "Body", "EXTERNAL", Z, -30, -30, 30, 30));
             DataModelPopulator populator = Load(mFolder);
             IStructureSet structure_set = Assert.Single(populator.DataModel.GetStructureSets());
-            var factory = new RoiClassFactory();
+            var factory = new BLClassFactory();
             IStructuresetDBL structure_set_bl = new StructureSetDBL(factory.CreateRoiCalculationManager(factory));
             var contours_set = new CountdownEvent(3);
             foreach (IROI roi in structure_set.ROIs)
@@ -101,30 +101,6 @@ namespace BL.Tests
         {
             SpinWait.SpinUntil(() => _structure_set_bl.IsVolumeCalculated(_roi), TimeSpan.FromSeconds(20));
             return _structure_set_bl.GetVolume(_roi);
-        }
-
-        /// <summary>Creates the ROI objects as BLClassFactory does (BLClassFactory is not in the build yet).</summary>
-        internal class RoiClassFactory : IBLRoiClassFactory, IReconstructionServiceFactory
-        {
-            public IRoiCalculationManager CreateRoiCalculationManager(IBLRoiClassFactory _bl_class_factory)
-            {
-                return new RoiCalculationManager(_bl_class_factory);
-            }
-
-            public IRoiCalculationServices CreateRoiCalculationServices(IROI _roi)
-            {
-                return new RoiCalculationServices(_roi, this);
-            }
-
-            public IRoiUpdater CreateRoiUpdater(IROI _roi, IRoiCalculationServices _roi_calculation_services)
-            {
-                return new RoiUpdater(_roi, _roi_calculation_services);
-            }
-
-            public IReconstructionService CreateReconstructionService()
-            {
-                return new ReconstructionService.ReconstructionService();
-            }
         }
     }
 }

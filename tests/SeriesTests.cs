@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using DM;
 using MathNet.Spatial.Euclidean;
@@ -26,17 +25,6 @@ namespace BL.Tests
             Directory.Delete(mFolder, true);
         }
 
-        /// <summary>The framework as SeriesDBL uses it: its ImageDBL and BLClassFactory.</summary>
-        public class Framework : DispatchProxy
-        {
-            internal IBLClassFactory Factory;
-
-            protected override object Invoke(MethodInfo _method, object[] _args)
-            {
-                return _method.Name == "get_ImageDBL" ? Factory.CreateImageDBL() : _method.Name == "get_BLClassFactory" ? Factory : throw new NotSupportedException(_method.Name);
-            }
-        }
-
         [Fact]
         public void FrameIndices_Positions_AndSliceLocations_MatchTheImagesWritten()
         {
@@ -44,10 +32,7 @@ namespace BL.Tests
             string series_uid = TestFiles.NewUid();
             TestFiles.WriteCtSeries(mFolder, TestFiles.NewStudy(), series_uid, 4, 6, new[] { 2.0, 3.0 }, new[] { 0.0, 3.0, 6.0 }, 3, (s, r, c) => s, 1, 0, -7, -5);
             ISeries series = DoseTests.Load(mFolder).GetSeries().Single(s => s.UID == series_uid);
-            var factory = new BLClassFactory();
-            var framework = DispatchProxy.Create<IDataFramework, Framework>();
-            ((Framework)(object)framework).Factory = factory;
-            ISeriesDBL series_dbl = factory.CreateSeriesDBL(framework);
+            ISeriesDBL series_dbl = new DataFramework(Path.Combine(mFolder, "settings.xml")).SeriesDBL;
             var loaded = new CountdownEvent(3);
             series_dbl.ImageLoaded += (s, e) => { if (e.Series == series && e.Image != null) loaded.Signal(); };
 
