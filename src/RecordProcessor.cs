@@ -8,6 +8,7 @@ using System.Data.Entity;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Usuals.EventTools;
 
 namespace BL {
 
@@ -294,20 +295,20 @@ namespace BL {
 
             switch (type) {
                 case ObjectType.Image:
-                    ProcessImage(_db_object, _data_object, out _patient_id, out _series_id, _context);
+                    DatabaseBLCommon.ProcessImage(_db_object, _data_object as IImage, out _patient_id, out _series_id, _context);
                     break;
                 case ObjectType.Dose:
-                    ProcessDose(_db_object, _data_object, out _patient_id, out _series_id, _context);
+                    DatabaseBLCommon.ProcessDose(_db_object, _data_object as IDose, out _patient_id, out _series_id, _context);
                     break;
                 case ObjectType.Plan:
-                    ProcessPlan(_db_object, _data_object, out _patient_id, out _series_id, _context);
+                    DatabaseBLCommon.ProcessPlan(_db_object, _data_object as IPlan, out _patient_id, out _series_id, _context);
                     break;
                 case ObjectType.RTImage:
-                    ProcessRTImage(_db_object, _data_object, out _patient_id, out _series_id, _context);
+                    DatabaseBLCommon.ProcessRTImage(_db_object, _data_object as IRTImage, out _patient_id, out _series_id, _context);
                     break;
                 default:
                     if (type == ObjectType.StructureSet)
-                        ProcessStructureSet(_db_object, _data_object, out _patient_id, out _series_id, _context);
+                        DatabaseBLCommon.ProcessStructureSet(_db_object, _data_object as IStructureSet, out _patient_id, out _series_id, _context);
                     break;
             }
         }
