@@ -8,14 +8,14 @@ using MathNet.Spatial.Euclidean;
 namespace Pop
 {
     /// <summary>
-    /// Reads optional values from a DICOM data set: null (or empty) where the value is absent or unreadable.
+    /// Reads optional values from a data set (a DICOM file's or the stored XML): null (or empty) where the value is absent or unreadable.
     /// </summary>
     internal static class DatasetValues
     {
         /// <summary>
         /// The whole text value, trimmed; null when absent or empty.
         /// </summary>
-        public static string GetText(this DicomDataset _dataset, DicomTag _tag)
+        public static string GetText(this IDatasetSource _dataset, DicomTag _tag)
         {
             if (!_dataset.TryGetString(_tag, out string value))
             {
@@ -28,7 +28,7 @@ namespace Pop
         /// <summary>
         /// One value of a multi-valued text, trimmed; null when absent.
         /// </summary>
-        public static string GetText(this DicomDataset _dataset, DicomTag _tag, int _index)
+        public static string GetText(this IDatasetSource _dataset, DicomTag _tag, int _index)
         {
             string[] values = _dataset.GetText(_tag)?.Split('\\');
             if (values == null || _index >= values.Length)
@@ -39,16 +39,16 @@ namespace Pop
             return value.Length == 0 ? null : value;
         }
 
-        public static int? GetInt(this DicomDataset _dataset, DicomTag _tag)
+        public static int? GetInt(this IDatasetSource _dataset, DicomTag _tag)
         {
-            if (_dataset.TryGetValues(_tag, out int[] values) && values.Length > 0)
+            if (_dataset.TryGetInts(_tag, out int[] values) && values.Length > 0)
             {
                 return values[0];
             }
             return null;
         }
 
-        public static double? GetDouble(this DicomDataset _dataset, DicomTag _tag)
+        public static double? GetDouble(this IDatasetSource _dataset, DicomTag _tag)
         {
             double[] values = _dataset.GetDoubles(_tag);
             return values.Length > 0 ? values[0] : (double?)null;
@@ -57,9 +57,9 @@ namespace Pop
         /// <summary>
         /// The values as doubles; empty when absent.
         /// </summary>
-        public static double[] GetDoubles(this DicomDataset _dataset, DicomTag _tag)
+        public static double[] GetDoubles(this IDatasetSource _dataset, DicomTag _tag)
         {
-            if (_dataset.TryGetValues(_tag, out double[] values) && values != null)
+            if (_dataset.TryGetDoubles(_tag, out double[] values) && values != null)
             {
                 return values;
             }
@@ -69,19 +69,19 @@ namespace Pop
         /// <summary>
         /// The items of a sequence; empty when absent.
         /// </summary>
-        public static IEnumerable<DicomDataset> GetItems(this DicomDataset _dataset, DicomTag _tag)
+        public static IEnumerable<IDatasetSource> GetItems(this IDatasetSource _dataset, DicomTag _tag)
         {
-            if (_dataset.TryGetSequence(_tag, out DicomSequence sequence))
+            if (_dataset.TryGetItems(_tag, out IEnumerable<IDatasetSource> items))
             {
-                return sequence.Items.ToArray();
+                return items;
             }
-            return new DicomDataset[0];
+            return new IDatasetSource[0];
         }
 
         /// <summary>
         /// A point from three values, null when there are fewer.
         /// </summary>
-        public static Point3D? GetPoint(this DicomDataset _dataset, DicomTag _tag)
+        public static Point3D? GetPoint(this IDatasetSource _dataset, DicomTag _tag)
         {
             double[] values = _dataset.GetDoubles(_tag);
             if (values.Length < 3)
@@ -94,7 +94,7 @@ namespace Pop
         /// <summary>
         /// Image Orientation (Patient): the row direction (values 0-2) and the column direction (values 3-5).
         /// </summary>
-        public static bool GetOrientation(this DicomDataset _dataset, out UnitVector3D _row, out UnitVector3D _column)
+        public static bool GetOrientation(this IDatasetSource _dataset, out UnitVector3D _row, out UnitVector3D _column)
         {
             double[] values = _dataset.GetDoubles(DicomTag.ImageOrientationPatient);
             _row = default(UnitVector3D);
@@ -111,7 +111,7 @@ namespace Pop
         /// <summary>
         /// A date (DA) and an optional time (TM) joined; null when the date is absent or unreadable.
         /// </summary>
-        public static DateTime? GetDateTime(this DicomDataset _dataset, DicomTag _date_tag, DicomTag _time_tag)
+        public static DateTime? GetDateTime(this IDatasetSource _dataset, DicomTag _date_tag, DicomTag _time_tag)
         {
             string date = _dataset.GetText(_date_tag)?.Replace(".", string.Empty);
             if (date == null || !DateTime.TryParseExact(date, "yyyyMMdd", CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTime result))
@@ -143,7 +143,7 @@ namespace Pop
         /// <summary>
         /// An enum value named like the text (e.g. "BEAM"), or the default.
         /// </summary>
-        public static T GetEnum<T>(this DicomDataset _dataset, DicomTag _tag, T _default) where T : struct
+        public static T GetEnum<T>(this IDatasetSource _dataset, DicomTag _tag, T _default) where T : struct
         {
             string text = _dataset.GetText(_tag);
             if (text != null && Enum.TryParse(text, false, out T value) && Enum.IsDefined(typeof(T), value))

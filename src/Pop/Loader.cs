@@ -49,7 +49,7 @@ namespace Pop
             };
             Parallel.ForEach(files, parallel_options, file =>
             {
-                LoadFile(new FilePath(root, Path.GetRelativePath(root, file)), _data_model, _action, _object_map, _generator_id, _files_collector, _loading_informations);
+                LoadFile(new FilePath(root, Path.GetRelativePath(root, file)), _data_model, _action, _object_map, _generator_id, _files_collector, _loading_informations, _databaseBL);
             });
         }
 
@@ -63,7 +63,7 @@ namespace Pop
             foreach (FilePath path in paths)
             {
                 _cancellation_token.ThrowIfCancellationRequested();
-                LoadFile(path, _data_model, _action, _object_map, _generator_id, null, null);
+                LoadFile(path, _data_model, _action, _object_map, _generator_id, null, null, _databaseBL);
             }
         }
 
@@ -84,7 +84,7 @@ namespace Pop
                 return;
             }
 
-            DicomDataset dataset = OpenFirstAvailable(structure_set);
+            IDatasetSource dataset = OpenFirstAvailable(structure_set);
             if (dataset == null)
             {
                 Logger.Info("No readable file of structure set " + structure_set.UID);
@@ -92,7 +92,7 @@ namespace Pop
             }
 
             var contours = new Dictionary<int, List<IContour>>();
-            foreach (DicomDataset roi_contour in dataset.GetItems(DicomTag.ROIContourSequence))
+            foreach (IDatasetSource roi_contour in dataset.GetItems(DicomTag.ROIContourSequence))
             {
                 int? roi_number = roi_contour.GetInt(DicomTag.ReferencedROINumber);
                 if (!roi_number.HasValue)
@@ -145,7 +145,11 @@ namespace Pop
 
         #region Reading a file
 
-        private void LoadFile(FilePath _path, IDataModel _data_model, IAction _action, IObjectMap _object_map, IGeneratorID _generator_id, IFilePathCollector _files_collector, ILoadingInformations _loading_informations)
+        /// <summary>
+        /// Reads one file into the data model; with a connected database, records the objects read with the file's
+        /// properties and the data set as XML.
+        /// </summary>
+        private void LoadFile(FilePath _path, IDataModel _data_model, IAction _action, IObjectMap _object_map, IGeneratorID _generator_id, IFilePathCollector _files_collector, ILoadingInformations _loading_informations, IDatabaseBL _databaseBL)
         {
             string full_path = Path.GetFullPath(_path.FullPath());
             DicomDataset dataset;
@@ -162,17 +166,28 @@ namespace Pop
             }
 
             _files_collector?.AddParsedFile(_path.Root, _path.Relative);
+            var source = new DicomDatasetSource(dataset);
+            List<IDataCommon> loaded;
             lock (_object_map.SyncRoot)
             {
-                AddDataset(dataset, full_path, _data_model, _object_map, _generator_id);
+                AddDataset(source, full_path, _data_model, _object_map, _generator_id, null);
+                loaded = _object_map.GetObjectsOfSource(full_path).OfType<IDataCommon>().ToList();
+            }
+            if (_databaseBL != null && _databaseBL.DbConnectionInitialized && loaded.Count > 0)
+            {
+                Record(loaded, _path, full_path, dataset, _databaseBL);
             }
             _loading_informations?.AddFileRead();
             AddProgressState(_action);
         }
 
-        private void AddDataset(DicomDataset _dataset, string _full_path, IDataModel _data_model, IObjectMap _object_map, IGeneratorID _generator_id)
+        /// <summary>
+        /// Builds the object of a data set (a file's, or the XML stored for it) into the data model; _full_path is its file,
+        /// _object_id its ID in the database (null when read from the file). The caller holds the object map's lock.
+        /// </summary>
+        internal void AddDataset(IDatasetSource _dataset, string _full_path, IDataModel _data_model, IObjectMap _object_map, IGeneratorID _generator_id, long? _object_id)
         {
-            var context = new FileContext(_dataset, _full_path, _data_model, _object_map, _generator_id);
+            var context = new FileContext(_dataset, _full_path, _data_model, _object_map, _generator_id, _object_id);
             if (context.SOPInstanceUID == null || context.SeriesInstanceUID == null)
             {
                 Logger.Info("Skipped, no SOP instance or series instance UID: " + _full_path);
@@ -212,7 +227,7 @@ namespace Pop
             {
                 return;
             }
-            DicomDataset dataset = _context.Dataset;
+            IDatasetSource dataset = _context.Dataset;
             image.FOR = GetFrameOfReference(_context, dataset.GetText(DicomTag.FrameOfReferenceUID));
             image.Position = dataset.GetPoint(DicomTag.ImagePositionPatient) ?? default(Point3D);
             if (dataset.GetOrientation(out UnitVector3D row, out UnitVector3D column))
@@ -244,7 +259,7 @@ namespace Pop
             {
                 return;
             }
-            DicomDataset dataset = _context.Dataset;
+            IDatasetSource dataset = _context.Dataset;
             dose.FOR = GetFrameOfReference(_context, dataset.GetText(DicomTag.FrameOfReferenceUID));
             dose.Position = dataset.GetPoint(DicomTag.ImagePositionPatient) ?? default(Point3D);
             if (dataset.GetOrientation(out UnitVector3D row, out UnitVector3D column))
@@ -270,16 +285,16 @@ namespace Pop
 
             var plan_uids = new List<string>();
             var beam_numbers = new List<int>();
-            foreach (DicomDataset plan_reference in dataset.GetItems(DicomTag.ReferencedRTPlanSequence))
+            foreach (IDatasetSource plan_reference in dataset.GetItems(DicomTag.ReferencedRTPlanSequence))
             {
                 string plan_uid = plan_reference.GetText(DicomTag.ReferencedSOPInstanceUID);
                 if (plan_uid != null)
                 {
                     plan_uids.Add(plan_uid);
                 }
-                foreach (DicomDataset fraction_group in plan_reference.GetItems(DicomTag.ReferencedFractionGroupSequence))
+                foreach (IDatasetSource fraction_group in plan_reference.GetItems(DicomTag.ReferencedFractionGroupSequence))
                 {
-                    foreach (DicomDataset beam in fraction_group.GetItems(DicomTag.ReferencedBeamSequence))
+                    foreach (IDatasetSource beam in fraction_group.GetItems(DicomTag.ReferencedBeamSequence))
                     {
                         int? beam_number = beam.GetInt(DicomTag.ReferencedBeamNumber);
                         if (beam_number.HasValue)
@@ -308,7 +323,7 @@ namespace Pop
             {
                 return;
             }
-            DicomDataset dataset = _context.Dataset;
+            IDatasetSource dataset = _context.Dataset;
             plan.FOR = GetFrameOfReference(_context, dataset.GetText(DicomTag.FrameOfReferenceUID));
             plan.Label = dataset.GetText(DicomTag.RTPlanLabel);
             plan.Name = dataset.GetText(DicomTag.RTPlanName);
@@ -346,18 +361,18 @@ namespace Pop
             {
                 return;
             }
-            DicomDataset dataset = _context.Dataset;
+            IDatasetSource dataset = _context.Dataset;
             structure_set.Name = dataset.GetText(DicomTag.StructureSetName) ?? dataset.GetText(DicomTag.StructureSetLabel);
             structure_set.Description = dataset.GetText(DicomTag.StructureSetDescription);
             structure_set.StructureSetDateTime = dataset.GetDateTime(DicomTag.StructureSetDate, DicomTag.StructureSetTime);
 
             var image_uids = new List<string>();
             var referenced_series = new List<ISeries>();
-            foreach (DicomDataset frame in dataset.GetItems(DicomTag.ReferencedFrameOfReferenceSequence))
+            foreach (IDatasetSource frame in dataset.GetItems(DicomTag.ReferencedFrameOfReferenceSequence))
             {
-                foreach (DicomDataset study in frame.GetItems(DicomTag.RTReferencedStudySequence))
+                foreach (IDatasetSource study in frame.GetItems(DicomTag.RTReferencedStudySequence))
                 {
-                    foreach (DicomDataset series in study.GetItems(DicomTag.RTReferencedSeriesSequence))
+                    foreach (IDatasetSource series in study.GetItems(DicomTag.RTReferencedSeriesSequence))
                     {
                         string series_uid = series.GetText(DicomTag.SeriesInstanceUID);
                         if (series_uid != null)
@@ -399,7 +414,7 @@ namespace Pop
             {
                 return;
             }
-            DicomDataset dataset = _context.Dataset;
+            IDatasetSource dataset = _context.Dataset;
             rt_image.RTImageLabel = dataset.GetText(DicomTag.RTImageLabel);
             rt_image.RTImageDescription = dataset.GetText(DicomTag.RTImageDescription);
             rt_image.RTImageType = dataset.GetText(DicomTag.ImageType, 2);
@@ -454,7 +469,7 @@ namespace Pop
         /// </summary>
         private static void Finish(FileContext _context, SeriesObject _object, IFrameOfReference _frame_of_reference, bool _add_to_data_model)
         {
-            DicomDataset dataset = _context.Dataset;
+            IDatasetSource dataset = _context.Dataset;
             Patient patient = GetPatient(_context);
             Series series = GetSeries(_context, _context.SeriesInstanceUID);
             if (series.Completeness.State != CompletenessStateType.Complete)
@@ -481,7 +496,7 @@ namespace Pop
             _object.CreationDateTime = dataset.GetDateTime(DicomTag.InstanceCreationDate, DicomTag.InstanceCreationTime);
             if (_object.ObjectID == null)
             {
-                _object.ObjectID = _context.GeneratorID?.GenerateNewID();
+                _object.ObjectID = _context.ObjectID ?? _context.GeneratorID?.GenerateNewID();
             }
             _object.DataSources.Add(_context.FullPath);
             _context.ObjectMap.AddSource(_context.FullPath, _object);
@@ -589,7 +604,7 @@ namespace Pop
             }
         }
 
-        private static IBeam ReadBeam(DicomDataset _beam)
+        private static IBeam ReadBeam(IDatasetSource _beam)
         {
             int? number = _beam.GetInt(DicomTag.BeamNumber);
             if (!number.HasValue)
@@ -605,7 +620,7 @@ namespace Pop
         /// <summary>
         /// Arc when the first control point rotates the gantry (CW or CC); else Dynamic or Static by Beam Type; else Unknown.
         /// </summary>
-        private static BeamTechniqueType GetBeamTechnique(DicomDataset _beam, string _beam_type)
+        private static BeamTechniqueType GetBeamTechnique(IDatasetSource _beam, string _beam_type)
         {
             string rotation = _beam.GetItems(DicomTag.ControlPointSequence).FirstOrDefault()?.GetText(DicomTag.GantryRotationDirection)?.ToUpperInvariant();
             if (rotation == "CW" || rotation == "CC")
@@ -642,7 +657,7 @@ namespace Pop
             }
         }
 
-        private static IContour ReadContour(DicomDataset _contour)
+        private static IContour ReadContour(IDatasetSource _contour)
         {
             double[] data = _contour.GetDoubles(DicomTag.ContourData);
             var points = new List<Point3D>();
@@ -780,13 +795,52 @@ namespace Pop
 
         #region Helpers
 
-        private static DicomDataset OpenFirstAvailable(DataCommon _object)
+        /// <summary>
+        /// Queues the objects read from a file for the database: the file's root, relative path, size, modification time
+        /// (UTC) and MD5 checksum, and the data set's identity and XML.
+        /// </summary>
+        private static void Record(IEnumerable<IDataCommon> _objects, FilePath _path, string _full_path, DicomDataset _dataset, IDatabaseBL _databaseBL)
+        {
+            var source = new DicomDatasetSource(_dataset);
+            var file = new FileInfo(_full_path);
+            var properties = new FileProperties
+            {
+                Path = new FilePath(_path.Root, _path.Relative),
+                Size = file.Length,
+                ModifiedAt = file.LastWriteTimeUtc,
+                CheckSum = CheckSum(_full_path),
+            };
+            var info = new DCMInfo
+            {
+                sop_class_uid = source.GetText(DicomTag.SOPClassUID),
+                sop_instance_uid = source.GetText(DicomTag.SOPInstanceUID),
+                modality = source.GetText(DicomTag.Modality),
+                xml_data = XmlDatasetSource.ToXml(_dataset),
+            };
+            foreach (IDataCommon data_object in _objects)
+            {
+                _databaseBL.AddRecord(data_object, properties, info);
+            }
+        }
+
+        /// <summary>
+        /// The MD5 of the file's content in hexadecimal (32 characters, as Files.Checksum holds).
+        /// </summary>
+        private static string CheckSum(string _full_path)
+        {
+            using (FileStream stream = File.OpenRead(_full_path))
+            {
+                return Convert.ToHexString(System.Security.Cryptography.MD5.HashData(stream));
+            }
+        }
+
+        private static IDatasetSource OpenFirstAvailable(DataCommon _object)
         {
             foreach (IDataSourceInfo source in _object.DataSources.Sources.Where(source => source.SourceAvailable))
             {
                 try
                 {
-                    return DicomFile.Open(source.Source).Dataset;
+                    return new DicomDatasetSource(DicomFile.Open(source.Source).Dataset);
                 }
                 catch (DicomFileException ex)
                 {
