@@ -6,7 +6,7 @@ using System.Windows;
 using System.Windows.Media.Imaging;
 
 using DM;
-using BL_Common;
+using BLCommon;
 using Usuals;
 using BaseMath;
 
@@ -235,10 +235,10 @@ namespace BL
             CoordinateSystem cs = GetClosestFrame(_3D_to_pixel, out error);
             if (cs != null)
             {
-                Plane plane = GetPlane(cs);
+                Plane plane = GetPlane(cs.Invert());
                 // Distance from the view origin to the plane of the matched frame, taken without
                 // sign.
-                distance = plane.AbsoluteDistanceTo(_3D_to_pixel.Origin);
+                distance = plane.AbsoluteDistanceTo(_3D_to_pixel.Invert().Origin);
             }
             else
                 LogManager.GetLogger().Error(error.ToString());
@@ -256,7 +256,7 @@ namespace BL
             }
 
             BitmapSource bitmapSource = null;
-            if (!_frameData.GetBitmapData(_windowCenter, _windowWidth, out bitmapSource, out _error))
+            if (!_frameData.GetBitmapData(_windowCenter, _windowWidth, out bitmapSource, out _error) || bitmapSource == null)
                 return null;
 
             //limits
@@ -554,12 +554,12 @@ namespace BL
 
             // At the far edge or before the first pixel centre there is no neighbour to blend
             // with, so interpolation on that axis is turned off and the same pixel is read twice.
-            if (fX > frame_data.Width - 1 || fX < 0.0)
+            if (fX >= frame_data.Width - 1 || fX < 0.0)
             {
                 xInt1 = 0;
                 nX2 = nX;
             }
-            if (fY > frame_data.Height - 1 || fY < 0.0)
+            if (fY >= frame_data.Height - 1 || fY < 0.0)
             {
                 yInt1 = 0;
                 nY2 = nY;
