@@ -35,7 +35,7 @@ namespace App
             framework.LicenseBL.InitializeSetupDM(framework.SetupDM);
             if (!framework.LicenseBL.IsLicenseValid(framework.SetupDM))
             {
-                Console.WriteLine("Licence: " + framework.LicenseBL.GetLicenseLogString(framework.SetupDM));
+                Console.WriteLine(framework.LicenseBL.GetLicenseLogString(framework.SetupDM));
                 Console.WriteLine("Register at: " + framework.LicenseBL.GetRegistrationFormURL());
                 framework.StopAsync().Wait();
                 return 2;

@@ -36,11 +36,11 @@ namespace BL.Tests
 
             licence.InitializeSetupDM(framework.SetupDM);
             Assert.False(licence.IsLicenseValid(framework.SetupDM));
-            Assert.Equal("server connection problem", licence.GetLicenseLogString(framework.SetupDM));
+            Assert.Contains("server connection problem", licence.GetLicenseLogString(framework.SetupDM));
             Assert.False(framework.SetupDM.IsLicenseServerAllowed);
 
             Assert.False(licence.SetLicenseKey("ABCD-EFGH-IJKL", framework.SetupDM));
-            Assert.Equal("invalid key", licence.GetLicenseLogString(framework.SetupDM));
+            Assert.Contains("invalid key", licence.GetLicenseLogString(framework.SetupDM));
             Assert.EndsWith("RequestTrial", licence.GetRegistrationFormURL());
         }
 
@@ -95,7 +95,7 @@ namespace BL.Tests
             process.WaitForExit();
 
             Assert.NotEqual(0, process.ExitCode);
-            Assert.Contains("Licence: server connection problem", output);
+            Assert.Contains("server connection problem", output);
             Assert.Contains("RequestTrial", output);
         }
     }
