@@ -118,6 +118,22 @@ namespace BL.Tests
         }
 
         [Fact]
+        public void ConnectToDb_WithoutServer_LeavesNoConnection()
+        {
+            Directory.CreateDirectory(mFolder);
+            var framework = new DataFramework(Path.Combine(mFolder, "settings.xml"));
+            var database = (DatabaseBLCached)framework.DatabaseBL;
+
+            bool connected = false;
+            Record.Exception(() => connected = database.ConnectToDb(mFolder));
+
+            Assert.False(connected);
+            Assert.False(database.DbConnectionInitialized);
+            Assert.Null(database.GetNewWriteDataContext());
+            framework.StopAsync().Wait();
+        }
+
+        [Fact]
         public void RecordCache_RecyclesInOrder_AndBlocksProducersPastItsSize()
         {
             var cache = new RecordCache(1);
