@@ -68,6 +68,7 @@ namespace BL.Tests
             Point2D[] absolute = statistics.GenerateAbsoluteHistorgamPoints(dvh).ToArray();
             Assert.Equal(relative.Length, absolute.Length);
             Assert.All(relative.Zip(absolute), pair => Assert.Equal(pair.First.Y * volume / 100, pair.Second.Y, 9));
+            Assert.Equal((6.0, 25.0), (statistics.GetAbsoluteVolume(25, box).Value, statistics.GetRelativeValue(6, box).Value));
             Assert.Equal(new[] { out_roi }, statistics.GetRoisNotCoveredByDose(plan));
         }
     }

@@ -39,6 +39,7 @@ namespace BL.Tests
             Assert.Contains("server connection problem", licence.GetLicenseLogString(framework.SetupDM));
             Assert.False(framework.SetupDM.IsLicenseServerAllowed);
 
+            Assert.False(licence.SetAndValidateLicense("COMPUTER-KEY", "ACTIVATION-KEY", framework.SetupDM));
             Assert.False(licence.SetLicenseKey("ABCD-EFGH-IJKL", framework.SetupDM));
             Assert.Contains("invalid key", licence.GetLicenseLogString(framework.SetupDM));
             Assert.EndsWith("RequestTrial", licence.GetRegistrationFormURL());
@@ -75,11 +76,13 @@ namespace BL.Tests
             File.Delete(patient.CtPaths[0]);
             Assert.True(SpinWait.SpinUntil(() => series.ObjectsCount == 3, 20000));
 
-            framework.StopAsync().Wait();
-            Assert.True(framework.IsStopping);
+            framework.DoNotWatchFolders(new[] { data });
             File.Delete(patient.CtPaths[1]);
             Thread.Sleep(500);
             Assert.Equal(3, series.ObjectsCount);
+
+            framework.StopAsync().Wait();
+            Assert.True(framework.IsStopping);
         }
 
         [Fact]
