@@ -36,6 +36,22 @@ namespace BLCommon
             }
         }
 
+        /// <summary>
+        /// Adds the item unless it is there already; false when it was.
+        /// </summary>
+        public bool AddIfAbsent(T _item)
+        {
+            lock (mItems)
+            {
+                if (mItems.Contains(_item))
+                {
+                    return false;
+                }
+                mItems.Add(_item);
+                return true;
+            }
+        }
+
         public void Clear()
         {
             lock (mItems)

@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using BLCommon;
 
 namespace DM
 {
@@ -33,38 +34,12 @@ namespace DM
         /// <summary>
         /// A copy of the beam's doses (an ICollection).
         /// </summary>
-        public IEnumerable<IDose> Doses
-        {
-            get
-            {
-                lock (mDoses)
-                {
-                    return mDoses.ToList();
-                }
-            }
-        }
+        public IEnumerable<IDose> Doses => mDoses.ToList();
 
-        public bool AddDose(IDose _dose)
-        {
-            lock (mDoses)
-            {
-                if (mDoses.Contains(_dose))
-                {
-                    return false;
-                }
-                mDoses.Add(_dose);
-                return true;
-            }
-        }
+        public bool AddDose(IDose _dose) => mDoses.AddIfAbsent(_dose);
 
-        public bool RemoveDose(IDose _dose)
-        {
-            lock (mDoses)
-            {
-                return mDoses.Remove(_dose);
-            }
-        }
+        public bool RemoveDose(IDose _dose) => mDoses.Remove(_dose);
 
-        private readonly List<IDose> mDoses = new List<IDose>();
+        private readonly LockedCollection<IDose> mDoses = new LockedCollection<IDose>();
     }
 }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
+using BLCommon;
 
 namespace DM
 {
@@ -80,121 +81,36 @@ namespace DM
         /// <summary>
         /// A copy of the doses that refer to the plan: plan doses and beam doses (an ICollection).
         /// </summary>
-        public IEnumerable<IDose> Doses
-        {
-            get
-            {
-                lock (mDoses)
-                {
-                    return mDoses.ToList();
-                }
-            }
-        }
+        public IEnumerable<IDose> Doses => mDoses.ToList();
 
-        public int NumberOfDoses
-        {
-            get
-            {
-                lock (mDoses)
-                {
-                    return mDoses.Count;
-                }
-            }
-        }
+        public int NumberOfDoses => mDoses.Count;
 
-        public bool AddDose(IDose _dose)
-        {
-            lock (mDoses)
-            {
-                if (mDoses.Contains(_dose))
-                {
-                    return false;
-                }
-                mDoses.Add(_dose);
-                return true;
-            }
-        }
+        public bool AddDose(IDose _dose) => mDoses.AddIfAbsent(_dose);
 
-        public bool RemoveDose(IDose _dose)
-        {
-            lock (mDoses)
-            {
-                return mDoses.Remove(_dose);
-            }
-        }
+        public bool RemoveDose(IDose _dose) => mDoses.Remove(_dose);
 
         /// <summary>
         /// A copy of the RT images that refer to the plan.
         /// </summary>
-        public IReadOnlyCollection<IRTImage> RTImages
-        {
-            get
-            {
-                lock (mRTImages)
-                {
-                    return mRTImages.ToList();
-                }
-            }
-        }
+        public IReadOnlyCollection<IRTImage> RTImages => mRTImages.ToList();
 
-        public bool AddRTImage(IRTImage _rt_image)
-        {
-            lock (mRTImages)
-            {
-                if (mRTImages.Contains(_rt_image))
-                {
-                    return false;
-                }
-                mRTImages.Add(_rt_image);
-                return true;
-            }
-        }
+        public bool AddRTImage(IRTImage _rt_image) => mRTImages.AddIfAbsent(_rt_image);
 
-        public bool RemoveRTImage(IRTImage _rt_image)
-        {
-            lock (mRTImages)
-            {
-                return mRTImages.Remove(_rt_image);
-            }
-        }
+        public bool RemoveRTImage(IRTImage _rt_image) => mRTImages.Remove(_rt_image);
 
         /// <summary>
         /// A copy of the DVHs the data model holds for this plan.
         /// </summary>
-        public IEnumerable<IDVH> DVHs
-        {
-            get
-            {
-                lock (mDVHs)
-                {
-                    return mDVHs.ToList();
-                }
-            }
-        }
+        public IEnumerable<IDVH> DVHs => mDVHs.ToList();
 
-        public void AddDVH(IDVH _dvh)
-        {
-            lock (mDVHs)
-            {
-                if (!mDVHs.Contains(_dvh))
-                {
-                    mDVHs.Add(_dvh);
-                }
-            }
-        }
+        public void AddDVH(IDVH _dvh) => mDVHs.AddIfAbsent(_dvh);
 
-        public void RemoveDVH(IDVH _dvh)
-        {
-            lock (mDVHs)
-            {
-                mDVHs.Remove(_dvh);
-            }
-        }
+        public void RemoveDVH(IDVH _dvh) => mDVHs.Remove(_dvh);
 
         private volatile IReadOnlyDictionary<int, IBeam> mBeams = new ReadOnlyDictionary<int, IBeam>(new Dictionary<int, IBeam>());
         private volatile IBeam[] mBeamsInOrder = new IBeam[0];
-        private readonly List<IDose> mDoses = new List<IDose>();
-        private readonly List<IRTImage> mRTImages = new List<IRTImage>();
-        private readonly List<IDVH> mDVHs = new List<IDVH>();
+        private readonly LockedCollection<IDose> mDoses = new LockedCollection<IDose>();
+        private readonly LockedCollection<IRTImage> mRTImages = new LockedCollection<IRTImage>();
+        private readonly LockedCollection<IDVH> mDVHs = new LockedCollection<IDVH>();
     }
 }
