@@ -549,13 +549,7 @@ namespace Pop
         /// </summary>
         private static Series GetSeries(FileContext _context, string _uid)
         {
-            if (!_context.ObjectMap.TryGet(_uid, out Series series))
-            {
-                series = new Series(_uid) { Patient = GetPatient(_context) };
-                _context.ObjectMap.Set(_uid, series);
-                _context.DataModel.AddObject(series);
-            }
-            return series;
+            return GetStub(_context, _uid, (uid, patient) => new Series(uid) { Patient = patient });
         }
 
         /// <summary>
@@ -563,13 +557,7 @@ namespace Pop
         /// </summary>
         private static Plan GetPlan(FileContext _context, string _uid)
         {
-            if (!_context.ObjectMap.TryGet(_uid, out Plan plan))
-            {
-                plan = new Plan(_uid) { Patient = GetPatient(_context) };
-                _context.ObjectMap.Set(_uid, plan);
-                _context.DataModel.AddObject(plan);
-            }
-            return plan;
+            return GetStub(_context, _uid, (uid, patient) => new Plan(uid) { Patient = patient });
         }
 
         /// <summary>
@@ -577,13 +565,22 @@ namespace Pop
         /// </summary>
         private static StructureSet GetStructureSet(FileContext _context, string _uid)
         {
-            if (!_context.ObjectMap.TryGet(_uid, out StructureSet structure_set))
+            return GetStub(_context, _uid, (uid, patient) => new StructureSet(uid) { Patient = patient });
+        }
+
+        /// <summary>
+        /// The object of a UID from the object map; when there is none, the one created for the file's
+        /// patient is mapped and added to the data model.
+        /// </summary>
+        private static T GetStub<T>(FileContext _context, string _uid, Func<string, Patient, T> _create) where T : class, IDataCommon
+        {
+            if (!_context.ObjectMap.TryGet(_uid, out T stub))
             {
-                structure_set = new StructureSet(_uid) { Patient = GetPatient(_context) };
-                _context.ObjectMap.Set(_uid, structure_set);
-                _context.DataModel.AddObject(structure_set);
+                stub = _create(_uid, GetPatient(_context));
+                _context.ObjectMap.Set(_uid, stub);
+                _context.DataModel.AddObject(stub);
             }
-            return structure_set;
+            return stub;
         }
 
         /// <summary>
