@@ -360,7 +360,7 @@ namespace BL
             mScheduler.Dispose();
 
             DoNotUseDatabase();
-            (DatabaseBL as IDisposable)?.Dispose();
+            DatabaseBL.Dispose();
         }
 
         private void SetProperty(ref bool _field, bool _value, string _name)

@@ -30,7 +30,7 @@ namespace BL
 
         public void ProcessChanges(ICollection<FileSystemChange> _changes)
         {
-            var populator = DataFramework.GetDataModelPopulator(DataFramework.DataModel);
+            var populator = Populator;
             var loader = new Loader();
             var removed = new List<FilePath>();
             var added = new List<FilePath>();
