@@ -301,6 +301,12 @@ namespace BL
                 }
                 population.Item2.Dispose();
             }
+            // What PopulateAdditionalData loaded goes back to not loaded, so that the next population loads it again.
+            IStructureSet structure_set = (_object as IStructureSet) ?? (_object as IPlan)?.StructureSet;
+            foreach (ROI roi in structure_set?.ROIs.OfType<ROI>() ?? Enumerable.Empty<ROI>())
+            {
+                roi.ContoursInitialized = false;
+            }
         }
 
         public IObjectMap GetObjectMap()

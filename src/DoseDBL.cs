@@ -109,6 +109,7 @@ namespace BL
         {
           mDoseVolumeCubes.Remove(dose);
         }
+        dose.DataProvider = null;
       }
 
       IDose d;
@@ -202,7 +203,7 @@ namespace BL
     private IDataProvider GetDataProvider(IDose _dose)
     {
       // The provider is stored on the dose, so it is created and its initialization is started
-      // only once per dose.
+      // once per dose until ClearCache drops it.
       IDataProvider data_provider = _dose?.DataProvider;
 
       if (data_provider == null)

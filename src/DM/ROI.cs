@@ -48,7 +48,7 @@ namespace DM
             {
                 return mContoursInitialized;
             }
-            private set
+            internal set
             {
                 mContoursInitialized = value;
             }
