@@ -38,10 +38,24 @@ namespace BL
 
             foreach (var change in _changes)
             {
+                // A folder stands for the files under it.
+                bool folder = Directory.Exists(change.Path.FullPath());
                 if (change.Change == FileSystemChange.ChangeType.RENAMED)
                 {
                     removed.Add(change.PreviousPath);
-                    mDatabaseBL?.UpdateRelativePath(change.Path.Root, change.PreviousPath.Relative, change.Path.Relative);
+                    foreach (string file in SourcesUnder(change.PreviousPath))
+                    {
+                        removed.Add(new FilePath(change.Path.Root, Path.Combine(change.PreviousPath.Relative, file)));
+                        added.Add(new FilePath(change.Path.Root, Path.Combine(change.Path.Relative, file)));
+                    }
+                    if (folder)
+                    {
+                        mDatabaseBL?.ModifyFolderPath(change.Path.Root, FileCommon.EndPathBySeparator(change.PreviousPath.Relative), FileCommon.EndPathBySeparator(change.Path.Relative));
+                    }
+                    else
+                    {
+                        mDatabaseBL?.UpdateRelativePath(change.Path.Root, change.PreviousPath.Relative, change.Path.Relative);
+                    }
                     configured_source_changed |= IsWatchedFolder(change.PreviousPath);
                 }
                 if (change.Change == FileSystemChange.ChangeType.DELETED || change.Change == FileSystemChange.ChangeType.CHANGED)
@@ -51,11 +65,20 @@ namespace BL
                 if (change.Change == FileSystemChange.ChangeType.DELETED)
                 {
                     mDatabaseBL?.DeleteSourceObject(change.Path.Root, change.Path.Relative);
+                    foreach (string file in SourcesUnder(change.Path))
+                    {
+                        removed.Add(new FilePath(change.Path.Root, Path.Combine(change.Path.Relative, file)));
+                        mDatabaseBL?.DeleteSourceObject(change.Path.Root, Path.Combine(change.Path.Relative, file));
+                    }
                     configured_source_changed |= IsWatchedFolder(change.Path);
                 }
                 else if (File.Exists(change.Path.FullPath()))
                 {
                     added.Add(change.Path);
+                }
+                else if (folder && change.Change == FileSystemChange.ChangeType.CREATED)
+                {
+                    added.AddRange(Directory.EnumerateFiles(change.Path.FullPath(), "*", SearchOption.AllDirectories).Select(file => new FilePath(change.Path.Root, FileCommon.GetRelativePath(change.Path.Root, file))));
                 }
             }
 
@@ -71,6 +94,15 @@ namespace BL
             {
                 ConfiguredSourceChanged?.Invoke(this, EventArgs.Empty);
             }
+        }
+
+        /// <summary>
+        /// The files under a folder that objects of the data model were read from, relative to the folder.
+        /// </summary>
+        private IEnumerable<string> SourcesUnder(FilePath _folder)
+        {
+            string folder = FileCommon.EndPathBySeparator(Path.GetFullPath(_folder.FullPath()));
+            return Populator.ObjectMap.GetSourcesUnder(folder).Select(source => source.Substring(folder.Length));
         }
 
         private bool IsWatchedFolder(FilePath _path)

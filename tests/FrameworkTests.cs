@@ -76,6 +76,21 @@ namespace BL.Tests
             File.Delete(patient.CtPaths[0]);
             Assert.True(SpinWait.SpinUntil(() => series.ObjectsCount == 3, 20000));
 
+            // A folder moved in is read; renamed, its objects' sources follow; a file deleted in it then leaves; moved out, its objects leave.
+            Func<int> doses = () => framework.DataModel.GetPlans().Single().Doses.Count();
+            string outside = Directory.CreateDirectory(Path.Combine(mFolder, "outside")).FullName, rt = Path.Combine(data, "rt"), rt_moved = Path.Combine(data, "rt_moved");
+            string[] dose_files = patient.BeamDosePaths.Select(Path.GetFileName).ToArray();
+            Array.ForEach(dose_files, file => File.Move(Path.Combine(data, file), Path.Combine(outside, file)));
+            Assert.True(SpinWait.SpinUntil(() => doses() == 1, 20000));
+            Directory.Move(outside, rt);
+            Assert.True(SpinWait.SpinUntil(() => doses() == 3, 20000));
+            Directory.Move(rt, rt_moved);
+            Assert.True(SpinWait.SpinUntil(() => framework.DataModel.GetPlans().Single().Doses.SelectMany(d => d.DataSourceInfoInterface.Sources).Count(s => s.Source.StartsWith(rt_moved)) == 2, 20000));
+            File.Delete(Path.Combine(rt_moved, dose_files[0]));
+            Assert.True(SpinWait.SpinUntil(() => doses() == 2, 20000));
+            Directory.Move(rt_moved, outside);
+            Assert.True(SpinWait.SpinUntil(() => doses() == 1, 20000));
+
             framework.DoNotWatchFolders(new[] { data });
             File.Delete(patient.CtPaths[1]);
             Thread.Sleep(500);

@@ -33,6 +33,11 @@ namespace Pop
         IReadOnlyList<object> GetObjectsOfSource(string _full_path);
 
         /// <summary>
+        /// The files (full paths) under a folder (full path ending with a separator) that objects were read from.
+        /// </summary>
+        IReadOnlyList<string> GetSourcesUnder(string _folder);
+
+        /// <summary>
         /// Records that an object refers to a UID.
         /// </summary>
         void AddReferrer(string _uid, object _referrer);

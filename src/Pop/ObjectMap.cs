@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 
 namespace Pop
 {
@@ -49,6 +50,14 @@ namespace Pop
         public IReadOnlyList<object> GetObjectsOfSource(string _full_path)
         {
             return Get(mSources, _full_path);
+        }
+
+        public IReadOnlyList<string> GetSourcesUnder(string _folder)
+        {
+            lock (SyncRoot)
+            {
+                return mSources.Keys.Where(source => source.StartsWith(_folder, StringComparison.Ordinal)).ToArray();
+            }
         }
 
         public void AddReferrer(string _uid, object _referrer)
