@@ -67,8 +67,9 @@ namespace BL
                     mDatabaseBL?.DeleteSourceObject(change.Path.Root, change.Path.Relative);
                     foreach (string file in SourcesUnder(change.Path))
                     {
-                        removed.Add(new FilePath(change.Path.Root, Path.Combine(change.Path.Relative, file)));
-                        mDatabaseBL?.DeleteSourceObject(change.Path.Root, Path.Combine(change.Path.Relative, file));
+                        var deleted = new FilePath(change.Path.Root, Path.Combine(change.Path.Relative, file));
+                        removed.Add(deleted);
+                        mDatabaseBL?.DeleteSourceObject(deleted.Root, deleted.Relative);
                     }
                     configured_source_changed |= IsWatchedFolder(change.Path);
                 }

@@ -1,35 +1,15 @@
 using System.Collections.Generic;
-using MathNet.Spatial.Euclidean;
 
 namespace DM
 {
     /// <summary>
     /// An RT dose grid, linked to the plan it refers to.
     /// </summary>
-    public class Dose : SeriesObject, IDose
+    public class Dose : GridObject, IDose
     {
         public Dose(string _sop_instance_uid) : base(_sop_instance_uid)
         {
         }
-
-        public IFrameOfReference FOR { get; set; }
-
-        /// <summary>
-        /// Centre of the first voxel, in patient mm.
-        /// </summary>
-        public Point3D Position { get; set; }
-
-        public UnitVector3D OrientationRow { get; set; }
-
-        public UnitVector3D OrientationColumn { get; set; }
-
-        public int Colums { get; set; }
-
-        public int Rows { get; set; }
-
-        public double PixelSpacingRow { get; set; }
-
-        public double PixelSpacingColumn { get; set; }
 
         public int NumberOfFrames { get; set; }
 

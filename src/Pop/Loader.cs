@@ -221,28 +221,37 @@ namespace Pop
             }
         }
 
+        /// <summary>
+        /// Reads the frame of reference and the pixel grid of an image or a dose.
+        /// </summary>
+        private void ReadGrid(FileContext _context, GridObject _grid)
+        {
+            IDatasetSource dataset = _context.Dataset;
+            _grid.FOR = GetFrameOfReference(_context, dataset.GetText(DicomTag.FrameOfReferenceUID));
+            _grid.Position = dataset.GetPoint(DicomTag.ImagePositionPatient) ?? default(Point3D);
+            if (dataset.GetOrientation(out UnitVector3D row, out UnitVector3D column))
+            {
+                _grid.OrientationRow = row;
+                _grid.OrientationColumn = column;
+            }
+            _grid.Rows = dataset.GetInt(DicomTag.Rows) ?? 0;
+            _grid.Colums = dataset.GetInt(DicomTag.Columns) ?? 0;
+            double[] spacing = dataset.GetDoubles(DicomTag.PixelSpacing);
+            if (spacing.Length >= 2)
+            {
+                _grid.PixelSpacingRow = spacing[0];
+                _grid.PixelSpacingColumn = spacing[1];
+            }
+        }
+
         private void LoadImage(FileContext _context)
         {
             if (!Begin(_context, uid => new Image(uid), out Image image))
             {
                 return;
             }
+            ReadGrid(_context, image);
             IDatasetSource dataset = _context.Dataset;
-            image.FOR = GetFrameOfReference(_context, dataset.GetText(DicomTag.FrameOfReferenceUID));
-            image.Position = dataset.GetPoint(DicomTag.ImagePositionPatient) ?? default(Point3D);
-            if (dataset.GetOrientation(out UnitVector3D row, out UnitVector3D column))
-            {
-                image.OrientationRow = row;
-                image.OrientationColumn = column;
-            }
-            image.Rows = dataset.GetInt(DicomTag.Rows) ?? 0;
-            image.Colums = dataset.GetInt(DicomTag.Columns) ?? 0;
-            double[] spacing = dataset.GetDoubles(DicomTag.PixelSpacing);
-            if (spacing.Length >= 2)
-            {
-                image.PixelSpacingRow = spacing[0];
-                image.PixelSpacingColumn = spacing[1];
-            }
             image.SliceLocation = dataset.GetDouble(DicomTag.SliceLocation);
             image.SliceThickness = dataset.GetDouble(DicomTag.SliceThickness);
             Finish(_context, image, image.FOR, false);
@@ -259,22 +268,8 @@ namespace Pop
             {
                 return;
             }
+            ReadGrid(_context, dose);
             IDatasetSource dataset = _context.Dataset;
-            dose.FOR = GetFrameOfReference(_context, dataset.GetText(DicomTag.FrameOfReferenceUID));
-            dose.Position = dataset.GetPoint(DicomTag.ImagePositionPatient) ?? default(Point3D);
-            if (dataset.GetOrientation(out UnitVector3D row, out UnitVector3D column))
-            {
-                dose.OrientationRow = row;
-                dose.OrientationColumn = column;
-            }
-            dose.Rows = dataset.GetInt(DicomTag.Rows) ?? 0;
-            dose.Colums = dataset.GetInt(DicomTag.Columns) ?? 0;
-            double[] spacing = dataset.GetDoubles(DicomTag.PixelSpacing);
-            if (spacing.Length >= 2)
-            {
-                dose.PixelSpacingRow = spacing[0];
-                dose.PixelSpacingColumn = spacing[1];
-            }
             dose.NumberOfFrames = dataset.GetInt(DicomTag.NumberOfFrames) ?? 1;
             dose.GridFrameOffsetVector = dataset.GetDoubles(DicomTag.GridFrameOffsetVector);
             dose.DoseGridScaling = dataset.GetDouble(DicomTag.DoseGridScaling);
