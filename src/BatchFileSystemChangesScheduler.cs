@@ -53,6 +53,7 @@ namespace BL
             Task.WaitAll(Listener);
             Listener.Dispose();
             Listener = null;
+            StopRequested.Reset();
         }
 
         internal void Listen()

@@ -66,6 +66,10 @@ namespace BL
 
         var paralelOptions = new ParallelOptions { MaxDegreeOfParallelism = Math.Max(1, _sources_paralel_max) };
 
+      // A cancelled or failed load still ends here, but without its partial file list.
+      bool completed = false;
+      try
+      {
         // Values of zero or below are clamped to one, so the folders then load one at a time.
         Parallel.ForEach(_directories.ListedDirectories, paralelOptions, directory =>
         {
@@ -74,16 +78,20 @@ namespace BL
 
           NotifyLoadingFromSingleFolderFinished(directory.RootDirectory);
         });
-
-      if (_action != null)
-      {
-        _action.TaskInProgress = false;
+        completed = true;
       }
+      finally
+      {
+        if (_action != null)
+        {
+          _action.TaskInProgress = false;
+        }
 
-      stopWatch.Stop();
-      // Elapsed is passed as an extra argument and is not formatted into the message.
-      Logger?.Info("Loading from folders stops; Elapsed time: ", stopWatch.Elapsed);
-      NotifyLoadingFromFoldersFinished(_files_collector);
+        stopWatch.Stop();
+        // Elapsed is passed as an extra argument and is not formatted into the message.
+        Logger?.Info("Loading from folders stops; Elapsed time: ", stopWatch.Elapsed);
+        NotifyLoadingFromFoldersFinished(completed ? _files_collector : null);
+      }
     }
 
     private void PopulateAdditionalData(IDataCommon _object, IAction _action, CancellationToken _cancellation_token)
@@ -147,12 +155,22 @@ namespace BL
 
 
     /// <summary>
-    /// There is no check for a cancelled token here, so Start throws if the populate was already
-    /// cancelled.
+    /// Like StartPopulateFromFolders: resumes after a pause and does nothing after a cancel.
     /// </summary>
     public void StartPopulateFromDataBase(IAction _action, IDatabaseBL _databaseBL, ILoadingInformations _loading_informations, System.Collections.Generic.IEnumerable<long> _object_ids)
     {
+      if (IsPaused)
+      {
+        InitializeCancellationTokenSource();
+        IsPaused = false;
+      }
+
       CancellationToken token = PopulateCancellationTokenSource.Token;
+
+      if (token.IsCancellationRequested)
+      {
+        return;
+      }
 
       PopulateTask = new Task(() => PopulateFromDataBase(_action, token, _databaseBL, _loading_informations, _object_ids), token);
 

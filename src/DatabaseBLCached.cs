@@ -441,7 +441,7 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 			}
 
 			DbConnectionInitialized = true;
-			BLCommon.rtmedes_dbEntities db_context = GetNewReaderDataContext();
+			using BLCommon.rtmedes_dbEntities db_context = GetNewReaderDataContext();
 
 			// A freshly created database gets RequiredDatabaseVersion written straight away, so no
 			// migration runs for it.
@@ -1533,8 +1533,8 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 		{
 			SqlConnectionStringBuilder builder = null;
 
-			// With a configured connection string, only the catalog-bound form exists. A request
-			// without a catalog returns null, so GetConnectionString returns null as well.
+			// With a configured connection string, a request without a catalog gets the configured
+			// string with its catalog cleared.
 			if (DataFramework.SetupBL.DbConnectionStringDefined())
 			{
 				if (_useInitialCatalog)
@@ -1547,6 +1547,10 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 					{
 						throw;
 					}
+				}
+				else
+				{
+					builder = new SqlConnectionStringBuilder(DataFramework.SetupBL.GetDbConnectionString()) { InitialCatalog = string.Empty };
 				}
 			}
 			else
@@ -1781,9 +1785,13 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 			if (root != null)
 			{
 				string suffix;
+				// Pages by ID, so rewritten records that still match are not read again.
+				long last_id = 0;
 				var query = (from record in _db.DbFiles
 							 where record.RootFolderID == root
 								&& record.Path.StartsWith(_change.old_path)
+								&& record.ID > last_id
+							 orderby record.ID
 							 select record).Take(5000);
 				bool something_left = false;
 				do
@@ -1793,6 +1801,7 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 					foreach (var record in query)
 					{
 						something_left = true;
+						last_id = record.ID;
 						// Only the leading old_path is replaced. For example, old "a\b\", new "x\"
 						// and path "a\b\c.dcm" give "x\c.dcm".
 						suffix = record.Path.Remove(0, _change.old_path.Length);
@@ -1866,9 +1875,13 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 
 			if (root != null)
 			{
+				// Pages by ID, so rewritten records that still match are not read again.
+				long last_id = 0;
 				var query = (from record in _db.DbFiles
 							 where record.RootFolderID == root
 								&& record.Path == _change.old_path
+								&& record.ID > last_id
+							 orderby record.ID
 							 select record).Take(5000);
 				bool something_left = false;
 				do
@@ -1878,6 +1891,7 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 					foreach (var record in query)
 					{
 						something_left = true;
+						last_id = record.ID;
 						record.Path = _change.new_path;
 					}
 

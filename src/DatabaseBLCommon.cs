@@ -1997,7 +1997,7 @@ namespace BL
         }
 
         /// <summary>
-        /// Images are checked first and plans only if no image matches. The object being deleted is
+        /// Images are checked first, plans and doses only if no image matches. The object being deleted is
         /// excluded, so its own reference does not keep the FOR alive.
         /// </summary>
         private static bool? IsFORReferencedByAnotherObject(
@@ -2011,7 +2011,8 @@ namespace BL
                 _context.DbImages.Where(image => image.FORID == _for_id && image.ObjectID != _object_id).Any();
             if (referenced_by_image == false)
             {
-                return _context.DbPlans.Where(plan => plan.FORID == _for_id && plan.ObjectID != _object_id).Any();
+                return _context.DbPlans.Where(plan => plan.FORID == _for_id && plan.ObjectID != _object_id).Any()
+                    || _context.DbDoses.Where(dose => dose.FORID == _for_id && dose.ObjectID != _object_id).Any();
             }
             else
             {

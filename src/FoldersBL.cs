@@ -219,7 +219,7 @@ namespace BL
             // A server reads its own setup; a client reads the database, and without a database
             // gets an empty list.
             if (SetupBL.GetIsServer())
-                folders = SetupBL.GetFoldersInfoToWatch();
+                folders = SetupBL.GetFoldersInfoToWatch() ?? folders;
             else if (DatabaseBL != null)
                 folders = DatabaseBL.GetFoldersToWatch();
             return SetupBL.CreateFoldersDM(folders);

@@ -51,14 +51,24 @@ namespace BL
                 
                 foreach (var item in mObjects)
                 {
-                    // Only objects in the initial set get a completeness handler here. TryAdd
-                    // keeps a single dictionary entry per state, so Release unsubscribes each
-                    // state once.
+                    // Objects in the initial set get a completeness handler here, the patient's
+                    // other series below. TryAdd keeps a single dictionary entry per state, so
+                    // Release unsubscribes each state once.
                     if (item.CompletenessStateInterface is ICompletenessState completeness_state)
                     {
                         completeness_state.PropertyChanged += CompletenessStateInterface_PropertyChanged;
                         mRegisteredCompletenessStates.TryAdd(item.CompletenessStateInterface, false);
                     }
+                }
+            }
+
+            // Series not yet Complete are watched too, so they join the set when they complete.
+            foreach (var series in DataModel.GetSeries().Where(series => series.Patient == _patient))
+            {
+                if (series.CompletenessStateInterface is ICompletenessState series_completeness_state
+                    && mRegisteredCompletenessStates.TryAdd(series_completeness_state, false))
+                {
+                    series_completeness_state.PropertyChanged += CompletenessStateInterface_PropertyChanged;
                 }
             }
 

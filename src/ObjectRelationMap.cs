@@ -47,7 +47,7 @@ namespace BL
             IEnumerable<Object> objects = GetObject<T>(list);
             // When several stored objects match T, such as subclasses added under different types,
             // the first enumerated is returned.
-            _value = (T)objects.FirstOrDefault();
+            _value = objects.Any() ? (T)objects.First() : default(T);
             return (objects.Any());
         }
 

@@ -87,6 +87,7 @@ namespace BL {
                         }
                     case 2: {
                             ProcessCacheOnDb();
+                            WorkerFlushSignal.Reset();
                             WorkerFlushCompletedSignal.Set();
                             break;
                         }
@@ -156,10 +157,10 @@ namespace BL {
 
             try {
                 foreach (Tuple<RecordElementAction, Object> item in _cache) {
-                    // A stop hands back everything not yet processed; failures already collected
-                    // in not_inserted are left out.
+                    // A stop hands back everything not yet processed, with the failures already
+                    // collected in not_inserted.
                     if (WorkerStopSignal.WaitOne(0)) {
-                        return _cache.Skip(i).ToList();
+                        return _cache.Skip(i).Concat(not_inserted).ToList();
                     }
 
                     if (WorkerFlushSignal.WaitOne(0)) {
@@ -195,9 +196,9 @@ namespace BL {
                             catch (Exception ex) {
                                 LogManager.GetLogger().Warn(ex);
 
-                                // rce holds the last AddObject item, so for a failed removal this
-                                // can name an earlier, unrelated file.
-                                if (rce != null) {
+                                // rce holds the last AddObject item, so it is named only when
+                                // that item is the one that failed.
+                                if (rce != null && item.Item2 == rce) {
                                     LogManager.GetLogger().Error($"Error processing source: {rce.FileInfo.Path.FullPath()}\nSee the details in the exception just logged.");
                                 }
 
@@ -375,12 +376,15 @@ namespace BL {
 
         protected virtual void Dispose(bool disposing) {
             if (!disposedValue) {
-                // Signals stop even on the finalizer path; the worker task is disposed only when
-                // called from Dispose and is not waited for.
+                // Signals stop even on the finalizer path; the worker task is waited for and
+                // disposed only when called from Dispose.
                 WorkerStopSignal.Set();
 
                 if (disposing) {
-                    if (Worker != null) Worker.Dispose();
+                    if (Worker != null) {
+                        Worker.Wait();
+                        Worker.Dispose();
+                    }
                 }
 
                 disposedValue = true;

@@ -43,10 +43,9 @@ namespace BL
 
     public DM.IFolders GetFoldersToWatch()
     {
-      // May be null when no predefined folders exist and the stored list cannot be read; that null
-      // reaches CreateFoldersDM unchecked.
+      // Null when no predefined folders exist and the stored list cannot be read; no folders then.
       IList<BLCommon.FolderInfo> folders_to_watch = GetFoldersInfoToWatch();
-      return CreateFoldersDM(folders_to_watch);
+      return CreateFoldersDM(folders_to_watch ?? new List<BLCommon.FolderInfo>());
     }
 
     /// <summary>

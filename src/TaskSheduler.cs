@@ -21,8 +21,9 @@ namespace BL
     #region Methods
     public void Start()
     {
-      // Each Start makes a new timer. Calling Start twice without Stop leaves the first timer
-      // running and unreachable.
+      // Each Start makes a new timer; the timer of an earlier Start is stopped first.
+      if (Timer != null)
+        Stop();
       Timer = new Timer(WaitTimeout);
       Timer.Elapsed += OnTimedEvent;
       Timer.AutoReset = true;

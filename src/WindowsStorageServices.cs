@@ -10,8 +10,8 @@ namespace BL
     {
         /// <summary>
         /// The destination is a format string. {0} is filled with "" first, then "_02", "_03" and
-        /// so on after each IOException, so existing files are never overwritten. Returns false
-        /// only when the source is missing.
+        /// so on after each name clash, so existing files are never overwritten. Returns false
+        /// when the source is missing or the copy fails otherwise.
         /// </summary>
         public bool Copy(string _source_file, string _destination_file_path_format)
         {
@@ -30,8 +30,7 @@ namespace BL
             var destination_file = string.Format(_destination_file_path_format,"");
 
             int trial = 1;
-            // The loop stops only when a copy succeeds. An IOException that keeps recurring makes
-            // it loop without end.
+            // The loop stops when a copy succeeds or fails with no file at the destination.
             while (true)
             {
                 try
@@ -42,6 +41,10 @@ namespace BL
                 catch (IOException ex)
                 {
                     LogManager.GetLogger().Error(ex);
+                    if (!File.Exists(destination_file))
+                    {
+                        return false;
+                    }
                     trial += 1;
                     destination_file = string.Format(_destination_file_path_format, "_" + trial.ToString("00"));
                 }                

@@ -151,6 +151,9 @@ namespace BL.Tests
             Assert.Equal("/f", ((UselessFolderRecordElement)folder.Item2).FolderInfo.Path);
             Assert.Equal(0, cache.Count);
             Assert.Equal(3, added);
+
+            // Disposed while its worker still runs, the processor waits for it.
+            new RecordProcessor(cache, null).Dispose();
         }
     }
 }

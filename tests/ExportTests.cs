@@ -4,6 +4,7 @@ using System.ComponentModel;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
 using BLCommon;
 using DM;
 using Xunit;
@@ -80,6 +81,11 @@ namespace BL.Tests
             Assert.Equal(new[] { "RS{1}.dcm", "RS{1}_02.dcm" }, FileNames(Path.Combine(mFolder, "out", "02_Doe^{John}")));
             Assert.Equal(2, action.ProgressState);
             Assert.Empty(action.StatusInformation);
+
+            // A copy that fails with no name clash ends and reports it.
+            var copy = Task.Run(() => new WindowsStorageServices().Copy(Directory.GetFiles(Path.Combine(mFolder, "in", "a"))[0], Path.Combine(mFolder, "out", new string('x', 300) + "{0}.dcm")));
+            Assert.True(copy.Wait(TimeSpan.FromSeconds(30)));
+            Assert.False(copy.Result);
         }
     }
 }

@@ -101,6 +101,22 @@ namespace BL.Tests
         }
 
         [Fact]
+        public void SchedulerStartedAgainAfterStopPassesChangesOn()
+        {
+            DataFramework framework = CreateFramework();
+            var changes = new Pop.FileSystemChanges();
+            using var scheduler = new BatchFileSystemChangesScheduler(framework.FileSystemChangeAgent, changes, 0);
+            scheduler.ListenerStart();
+            scheduler.ListenerStop();
+            scheduler.ListenerStart();
+
+            string ct = TestFiles.WriteCtSeries(mFolder, TestFiles.NewStudy(), TestFiles.NewUid(), 2, 2, new[] { 1.0, 1.0 }, new[] { 0.0 }, 1, (s, r, c) => 0).Paths[0];
+            changes.AddFileSystemChange(new Pop.FileSystemChange { Change = Pop.FileSystemChange.ChangeType.CREATED, Path = new FilePath(mFolder, Path.GetFileName(ct)) });
+            Assert.True(SpinWait.SpinUntil(() => framework.DataModel.GetSeries().Any(), 20000));
+            framework.StopAsync().Wait();
+        }
+
+        [Fact]
         public void StartChecksTheLicenceFirstAndStops()
         {
             var start = new ProcessStartInfo("dotnet", $"\"{typeof(App.Program).Assembly.Location}\" --settings \"{Path.Combine(mFolder, "s.xml")}\" \"{mFolder}\"")

@@ -137,7 +137,8 @@ namespace BL.Tests
             TestFiles.WritePatient(mFolder);
             var populator = new DataModelPopulator(new DataModel(), new ObjectMap());
             var finished = new ManualResetEventSlim();
-            populator.LoadingFromFoldersFinished += (s, e) => finished.Set();
+            IFilePathCollector finished_files = null;
+            populator.LoadingFromFoldersFinished += (s, e) => { finished_files = e.ObjectAdded; finished.Set(); };
             var blocking = new BlockingAction();
             IDirectories directories = new Directories(new[] { mFolder });
 
@@ -146,12 +147,17 @@ namespace BL.Tests
             Task cancel = populator.CancelPopulate();
             blocking.Gate.Set();
             await cancel;
-            Assert.False(finished.IsSet);
+            Assert.True(finished.IsSet);
+            Assert.Null(finished_files);
+            Assert.False(blocking.TaskInProgress);
             Assert.Empty(populator.DataModel.GetPatients());
+            populator.StartPopulateFromDataBase(null, null, null, new long[0]);
 
+            finished.Reset();
             await populator.PausePopulate();
             populator.StartPopulateFromFolders(directories, new ActionInfo(), null, new GeneratorID(), new FilePathCollector(), new LoadingInformations(), 1, 1);
             Assert.True(finished.Wait(TimeSpan.FromSeconds(30)));
+            Assert.NotNull(finished_files);
             Assert.Single(populator.DataModel.GetPatients());
         }
 

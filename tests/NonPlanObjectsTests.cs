@@ -51,5 +51,21 @@ namespace BL.Tests
             Assert.Equal(new[] { later_series_uid }, uids());
             non_plan.Release();
         }
+
+        [Fact]
+        public void Objects_SeriesCompletedAfterConstruction_Joins()
+        {
+            TestFiles.Study study = TestFiles.NewStudy();
+            string series_uid = TestFiles.NewUid();
+            Directory.CreateDirectory(mFolder);
+            var ct = TestFiles.WriteCtSeries(mFolder, study, series_uid, 2, 2, new[] { 1.0, 1.0 }, new[] { 0.0 }, 1, (s, r, c) => 0);
+            string structure_set = TestFiles.WriteStructureSet(mFolder, study, series_uid, ct.Uids, new[] { 0.0 }, new TestFiles.Roi[0]).Path;
+            var populator = new DataModelPopulator(new DataModel(), new ObjectMap());
+            populator.PopulateFromFiles(new[] { new FilePath(mFolder, Path.GetFileName(structure_set)) }, null, null, new GeneratorID());
+            INonPlanObjectsBL non_plan = new NonPlanObjectsBL(populator.DataModel.GetPatients().Single(), populator.DataModel);
+
+            populator.PopulateFromFiles(new[] { new FilePath(mFolder, Path.GetFileName(ct.Paths[0])) }, null, null, new GeneratorID());
+            Assert.Contains(non_plan.Objects, item => item.UID == series_uid);
+        }
     }
 }

@@ -71,6 +71,8 @@ namespace BL.Tests
             {
                 ISetupBL setup_bl = SetupBL.CreateObject(new Setup(path), new SetupDMFactory(), new SetupDM());
                 setup_bl.SetFoldersToWatch(new List<FolderInfo> { new FolderInfo { Name = "Stored", Path = "/stored/" } });
+                File.WriteAllText(path, File.ReadAllText(path).Replace("LockedState=\"0\"", "LockedState=\"x\""));
+                Assert.Empty(SetupBL.CreateObject(new Setup(path), new SetupDMFactory(), new SetupDM()).GetFoldersToWatch().FoldersList);
                 setup_bl.SetPredefinedFoldersToWatch(new[] { "/predefined/" });
 
                 Assert.True(setup_bl.IsPredefinedFolderToWatch());
