@@ -79,14 +79,17 @@ namespace BL
                 settings.SamplesCount = 1000;
 
                 // The calculation runs in the background and writes to the shared DVH, so readers
-                // may see CALCULATING until the task ends. Repeated triggers can run concurrently
-                // on the same DVH.
+                // may see CALCULATING until the task ends. Repeated triggers take turns on the same
+                // DVH, so the last one to run leaves its data and state.
                 Task.Run(()=> {
-                    dvh.CalculationState = DM.DVH_CALCULATION_STATE.CALCULATING;
-                    if (DoseStatisticsBL.CalculateDVHCumulative(dvh, Plan, settings))
-                        dvh.CalculationState = DM.DVH_CALCULATION_STATE.SUCCESS;
-                    else
-                        dvh.CalculationState = DM.DVH_CALCULATION_STATE.FAILURE;
+                    lock (dvh)
+                    {
+                        dvh.CalculationState = DM.DVH_CALCULATION_STATE.CALCULATING;
+                        if (DoseStatisticsBL.CalculateDVHCumulative(dvh, Plan, settings))
+                            dvh.CalculationState = DM.DVH_CALCULATION_STATE.SUCCESS;
+                        else
+                            dvh.CalculationState = DM.DVH_CALCULATION_STATE.FAILURE;
+                    }
                 });
             }
         }
