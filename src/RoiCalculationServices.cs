@@ -110,14 +110,29 @@ namespace BL
         /// </summary>
         private void UpdateGridServices(IROI _roi)
         {
-            DisposeReconstructionServices();
-            GridServiceInitializationFinish.Reset();
+            long rebuild;
+            lock (mGridServiceLock)
+            {
+                DisposeReconstructionServices();
+                GridServiceInitializationFinish.Reset();
+                rebuild = mRebuildCount;
+            }
 
             // The event is set only after GridService is assigned, so a woken waiter sees the new
             // grid. Listeners are told last, and a volume read from the handler never waits.
+            // A grid whose rebuild was overtaken by a newer one or by Dispose is disposed unused.
             Task.Run(() => {
-                GridService = CreateGridService(Roi);
-                GridServiceInitializationFinish.Set();
+                var grid_service = CreateGridService(Roi);
+                lock (mGridServiceLock)
+                {
+                    if (rebuild != mRebuildCount)
+                    {
+                        grid_service.Dispose();
+                        return;
+                    }
+                    GridService = grid_service;
+                    GridServiceInitializationFinish.Set();
+                }
                 NotifyRoiGridChanged(_roi);
             });
         }
@@ -157,6 +172,12 @@ namespace BL
         private IROI Roi { get; set; }
 
         private ReconstructionService.IReconstructionService GridService { get; set; }
+        private object mGridServiceLock = new object();
+        /// <summary>
+        /// Counts the drops of the grid, by each rebuild and by Dispose; a rebuild keeps its grid only when no
+        /// drop came after its own.
+        /// </summary>
+        private long mRebuildCount;
 
         private ReconstructionService.IReconstructionService CreateGridService(IROI _roi)
         {
@@ -184,11 +205,15 @@ namespace BL
         {
             // GridService is cleared before Dispose, so a query cannot pick up a grid that is
             // being disposed.
-            if (GridService != null)
+            lock (mGridServiceLock)
             {
-                var serv = GridService;
-                GridService = null;
-                serv.Dispose();
+                mRebuildCount++;
+                if (GridService != null)
+                {
+                    var serv = GridService;
+                    GridService = null;
+                    serv.Dispose();
+                }
             }
         }
 

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -76,6 +77,55 @@ namespace BL.Tests
             Assert.Equal(new[] { RT_ROIInterpretedType.ORGAN, RT_ROIInterpretedType.PTV, RT_ROIInterpretedType.EXTERNAL },
                 rois.Select(roi => structure_set_bl.GetROIInterpretedType(roi.ROIObservationsList.Single().RTROIInterpretedType)));
             Assert.Equal(new[] { ROITypeGroup.OTHER, ROITypeGroup.TARGET, ROITypeGroup.EXTERNAL }, rois.Select(structure_set_bl.GetROIType));
+        }
+
+        /// <summary>
+        /// Contours change while a rebuild runs, then while another runs and the services are disposed: the older
+        /// rebuild's grid is disposed and not used, and so is a grid finished after Dispose.
+        /// </summary>
+        [Fact]
+        public void OverlappingRebuilds_KeepTheNewestGrid_AndDisposeTheOthers()
+        {
+            Directory.CreateDirectory(mFolder);
+            var gated = new GatedReconstruction();
+            var roi = new ROI(null, 1, "Box", new IROIObservation[0]);
+            var services = new RoiCalculationServices(roi, gated);
+
+            roi.ContoursList = new IContour[0];
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 1, TimeSpan.FromSeconds(5)));
+            roi.ContoursList = new IContour[0];
+            Assert.True(SpinWait.SpinUntil(() => services.ReconstructionAvailable, TimeSpan.FromSeconds(5)));
+            gated.Gate.Release();
+            Assert.True(SpinWait.SpinUntil(() => gated.Made[0].Disposed, TimeSpan.FromSeconds(5)));
+            Assert.Equal(2, services.CalculateVolume());
+
+            roi.ContoursList = new IContour[0];
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 3, TimeSpan.FromSeconds(5)));
+            services.Dispose();
+            gated.Gate.Release();
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.All(made => made.Disposed), TimeSpan.FromSeconds(5)));
+            Assert.False(services.ReconstructionAvailable);
+        }
+
+        /// <summary>Reconstructions whose volume is their number; the odd-numbered ones wait in Initialize for the gate.</summary>
+        private class GatedReconstruction : IReconstructionServiceFactory, IReconstructionService
+        {
+            public SemaphoreSlim Gate = new SemaphoreSlim(0);
+            public readonly List<GatedReconstruction> Made = new List<GatedReconstruction>();
+            public int Number;
+            public bool Disposed;
+
+            public IReconstructionService CreateReconstructionService()
+            {
+                Made.Add(new GatedReconstruction { Number = Made.Count + 1, Gate = Made.Count % 2 == 0 ? Gate : null });
+                return Made.Last();
+            }
+
+            public void Initialize(IEnumerable<IEnumerable<Point3D>> _polylines, double _slice_thickness) => Gate?.Wait();
+            public double CalculateVolume() => Number;
+            public bool GetRandomROIPoints(uint _count, out IList<Point3D> _points) { _points = null; return false; }
+            public bool GetCorners(out IList<Point3D> _corners) { _corners = null; return false; }
+            public void Dispose() => Disposed = true;
         }
 
         /// <summary>Writes a CT series on Z and a structure set with the ROIs; returns the series and structure set UIDs.</summary>
