@@ -48,23 +48,23 @@ namespace BL
           case DM.ContourPointsGeometry.Arc:
           {
             MathNet.Spatial.Euclidean.Plane? contour_plane = contour.GetPlane();
-            // 1e-15 is an almost exact tolerance, so a slice only matches when contour and view
-            // coordinates agree to floating-point precision.
-            if(contour_plane != null && BaseMath.PlaneExtensionMethods.LiesOnPlane(coordinate_plane, contour_plane.Value, 1e-15))
+            // A tolerance of 1e-3 mm absorbs the rounding of the inverted view transform, yet
+            // keeps contours of neighbouring slices apart.
+            if(contour_plane != null && BaseMath.PlaneExtensionMethods.LiesOnPlane(coordinate_plane, contour_plane.Value, 1e-3))
               yield return contour;
             break;
           }
           case DM.ContourPointsGeometry.Line:
           {
             MathNet.Spatial.Euclidean.Line3D? contour_line = contour.GetLine();
-            if(contour_line != null && BaseMath.PlaneExtensionMethods.LiesOnPlane(coordinate_plane, contour_line.Value, 1e-15))
+            if(contour_line != null && BaseMath.PlaneExtensionMethods.LiesOnPlane(coordinate_plane, contour_line.Value, 1e-3))
               yield return contour;
             break;
           }
           case DM.ContourPointsGeometry.Point:
           {
             MathNet.Spatial.Euclidean.Point3D? contour_point = contour.GetPoint();
-            if(contour_point != null && BaseMath.PlaneExtensionMethods.LiesOnPlane(coordinate_plane, contour_point.Value, 1e-15))
+            if(contour_point != null && BaseMath.PlaneExtensionMethods.LiesOnPlane(coordinate_plane, contour_point.Value, 1e-3))
               yield return contour;
             break;
           }

@@ -74,6 +74,9 @@ namespace BL.Tests
             var px_to_3D = new CoordinateSystem(new Point3D(-32, -32, 6), new Vector3D(2, 0, 0), new Vector3D(0, 2, 0), new Vector3D(0, 0, 1));
             IContour contour = Assert.Single(structure_set_bl.GetContours(rois[1], px_to_3D.Invert()));
             Assert.All(contour.Points, point => Assert.Equal(6, point.Z));
+            // A view of 0.5859375 mm pixels at z = 9, whose inverse carries a rounding error of about 2e-15 mm.
+            var fine_px_to_3D = new CoordinateSystem(new Point3D(-150, -150, 9), new Vector3D(0.5859375, 0, 0), new Vector3D(0, 0.5859375, 0), new Vector3D(0, 0, 0.5859375));
+            Assert.All(Assert.Single(structure_set_bl.GetContours(rois[1], fine_px_to_3D.Invert())).Points, point => Assert.Equal(9, point.Z));
             Assert.Equal(new[] { RT_ROIInterpretedType.ORGAN, RT_ROIInterpretedType.PTV, RT_ROIInterpretedType.EXTERNAL },
                 rois.Select(roi => structure_set_bl.GetROIInterpretedType(roi.ROIObservationsList.Single().RTROIInterpretedType)));
             Assert.Equal(new[] { ROITypeGroup.OTHER, ROITypeGroup.TARGET, ROITypeGroup.EXTERNAL }, rois.Select(structure_set_bl.GetROIType));
