@@ -144,8 +144,8 @@ namespace BL
                 return;
             }
 
-            // Both per-series caches are dropped and any background loading of the series is
-            // cancelled. The next access rebuilds everything.
+            // Both per-series caches and the series' data provider are dropped and any background
+            // loading of the series is cancelled. The next access rebuilds everything.
             if (mVolumeCubes.ContainsKey(_series))
             {
                 mVolumeCubes.Remove(_series);
@@ -157,6 +157,11 @@ namespace BL
             }
 
             CancelInitialization(_series);
+            if ((_series.DataProvider as DataProviderCached<ISeries>)?.Initializer is AsyncInitializer<ISeries, IRawFrameID> initializer)
+            {
+                initializer.TaskFinished -= Initializer_TaskFinished;
+            }
+            _series.DataProvider = null;
         }
 
         public int GetFrameIndex(ISeries _series, MathNet.Spatial.Euclidean.CoordinateSystem _position)
@@ -455,7 +460,7 @@ namespace BL
         private IDataProvider GetDataProvider(ISeries _series)
         {
             // The provider is created on first use and stored on the series, so later calls reuse
-            // it and its loader. A null series throws at the assignment.
+            // it and its loader until ClearCache drops it. A null series throws at the assignment.
             var prov = _series?.DataProvider;
             if (prov == null) {
                 prov = CreateDataProvider(_series);

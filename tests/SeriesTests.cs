@@ -52,5 +52,22 @@ namespace BL.Tests
             Assert.Equal(6, series_dbl.GetCoordinateSystemFromPlane(series, new Plane(new Point3D(0, 0, 5), UnitVector3D.ZAxis)).Origin.Z);
             Assert.True(loaded.Wait(TimeSpan.FromSeconds(30)));
         }
+
+        [Fact]
+        public void ClearCache_WhileLoading_ThenShownAgain_LoadsEveryImage()
+        {
+            string series_uid = TestFiles.NewUid();
+            double[] z = Enumerable.Range(0, 24).Select(i => 3.0 * i).ToArray();
+            TestFiles.WriteCtSeries(mFolder, TestFiles.NewStudy(), series_uid, 256, 256, new[] { 1.0, 1.0 }, z, 3, (s, r, c) => r + c);
+            ISeries series = DoseTests.Load(mFolder).GetSeries().Single(s => s.UID == series_uid);
+            ISeriesDBL series_dbl = new DataFramework(Path.Combine(mFolder, "settings.xml")).SeriesDBL;
+            var loaded = new System.Collections.Concurrent.ConcurrentDictionary<IImage, bool>();
+
+            series_dbl.GetMaxIndex(series);
+            series_dbl.ClearCache(series);
+            series_dbl.ImageLoaded += (s, e) => { if (e.Series == series && e.Image != null) loaded[e.Image] = true; };
+            Assert.Equal(z.Length - 1, series_dbl.GetMaxIndex(series));
+            Assert.True(SpinWait.SpinUntil(() => loaded.Count == z.Length, TimeSpan.FromSeconds(20)));
+        }
     }
 }
