@@ -39,8 +39,10 @@ namespace BL
         /////////////////////////////////////////////////////////////////////////
         override public void AddFrame(CoordinateSystem _position, IRawFrameID _frameID)
         {
-            // Setting a position that is already present replaces the frame stored there.
+            // Setting a position that is already present replaces the frame stored there. The
+            // plane table is rebuilt on its next use, so that it holds the new frame.
             mFrames[_position] = _frameID;
+            mCoordinateSystems = null;
         }
 
         /////////////////////////////////////////////////////////////////////////
@@ -125,8 +127,9 @@ namespace BL
         override public bool IsInVolume(Point3D _p3D)
         {
             // Uses the wider Tolerance and also the in-plane bounds check, unlike the lookups,
-            // which use only the depth check with BoundaryTolerance.
-            return IsPointInCube(_p3D, Tolerance, false);
+            // which use only the depth check with BoundaryTolerance. A cube without frames holds
+            // no point.
+            return CoordinateSystems.Any() && IsPointInCube(_p3D, Tolerance, false);
         }
 
         /////////////////////////////////////////////////////////////////////////
@@ -581,10 +584,9 @@ namespace BL
         /////////////////////////////////
         private IDictionary<Plane, CoordinateSystem> CreateCoordinateSystems()
         {
-            // With no frames this returns null, and callers that read Keys, First or Last on the
-            // result will then throw.
+            // With no frames this returns an empty table, in which every lookup finds nothing.
             if(!mFrames.Any())
-                return null;
+                return new SortedDictionary<Plane, CoordinateSystem>(PlaneComparer);
             var result = new SortedDictionary<Plane, CoordinateSystem>(PlaneComparer);
             foreach (CoordinateSystem cs in mFrames.Keys)
             {
@@ -623,8 +625,7 @@ namespace BL
         {
             get
             {
-                // Built once on first use and never rebuilt, so frames added by AddFrame after
-                // this point do not reach the plane lookup.
+                // Built on first use and again after AddFrame drops it.
                 if(mCoordinateSystems == null)
                 {
                     mCoordinateSystems = CreateCoordinateSystems();

@@ -77,6 +77,24 @@ namespace BL.Tests
         }
 
         [Fact]
+        public void VolumeCube_WithoutFrames_FindsNothing_AndFindsAFrameAddedAfterALookup()
+        {
+            TestFiles.WriteDose(mFolder, TestFiles.NewStudy(), TestFiles.NewUid(), null, new[] { 1.0, 2.0, 10.0 }, 3, 4, new[] { 2.0, 5.0 }, new[] { 0.0 }, 0.001, (f, r, c) => 7);
+            IDose dose = Load(mFolder).GetDoses().Single();
+            var factory = new BLClassFactory();
+            IVolumeCube cube = factory.CreateDoseDBL(factory).GetVolumeCube(dose);
+            IVolumeCube empty = factory.CreateVolumeCube(dose.DataProvider);
+            Assert.Null(empty.GetValue(new Point3D(1, 2, 10)));
+            Assert.Null(empty.GetData(View(10), 4, 3));
+            Assert.False(empty.IsInVolume(new Point3D(1, 2, 10)));
+
+            Assert.Equal(0.007, cube.GetValue(new Point3D(1, 2, 10)).Value, 9);
+            CoordinateSystem frame = cube.OriginalPositions().Single();
+            cube.AddFrame(new CoordinateSystem(frame.Origin + new Vector3D(0, 0, 4), frame.XAxis, frame.YAxis, frame.ZAxis), dose.DataProvider.Frames().Single());
+            Assert.Equal(0.007, cube.GetValue(new Point3D(1, 2, 14)).Value, 9);
+        }
+
+        [Fact]
         public void EqualGeometry_FalseForAShiftedGrid()
         {
             var study = TestFiles.NewStudy();
