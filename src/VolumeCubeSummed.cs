@@ -1,6 +1,7 @@
 using DM;
 using MathNet.Spatial.Euclidean;
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
@@ -17,10 +18,10 @@ namespace BL
     public class VolumeCubeSummed : BaseVolumeCube
     {
         /// <summary>
-        /// Summed slices are cached by view coordinate system. The cache key does not include width
-        /// and height.
+        /// Summed slices are cached by view coordinate system, width and height. Frames are summed
+        /// in parallel by the range update, so the cache takes concurrent callers.
         /// </summary>
-        private Dictionary<CoordinateSystem,double[]> mSumDataCache = new Dictionary<CoordinateSystem, double[]>();
+        private ConcurrentDictionary<(CoordinateSystem, int, int), double[]> mSumDataCache = new ConcurrentDictionary<(CoordinateSystem, int, int), double[]>();
 
         public VolumeCubeSummed(IEnumerable<IVolumeCube> _cubes)
         {
@@ -136,7 +137,7 @@ namespace BL
             // try get cache first
             double[] data;
             // A cache hit returns the same array each time, so callers share it.
-            if (mSumDataCache.TryGetValue(_3D_to_pixel, out data))
+            if (mSumDataCache.TryGetValue((_3D_to_pixel, _width, _height), out data))
             {
                 return data;
             }
@@ -158,7 +159,7 @@ namespace BL
                     return null;
                 }
             }
-            mSumDataCache.Add(_3D_to_pixel, tmp_data);
+            mSumDataCache[(_3D_to_pixel, _width, _height)] = tmp_data;
 
             return tmp_data;
         }
@@ -169,7 +170,7 @@ namespace BL
 
             // try get cache first
             double[] data;
-            if (mSumDataCache.TryGetValue(_3D_to_pixel, out data))
+            if (mSumDataCache.TryGetValue((_3D_to_pixel, _width, _height), out data))
             {
                 return data;
             }
@@ -189,9 +190,8 @@ namespace BL
                 }
             }
 
-            // Dictionary.Add throws if the key is already there, for example when two awaits for
-            // the same view finish together.
-            mSumDataCache.Add(_3D_to_pixel, tmp_data);
+            // When two awaits for the same view finish together, the later sum replaces the earlier.
+            mSumDataCache[(_3D_to_pixel, _width, _height)] = tmp_data;
 
             return tmp_data;
         }

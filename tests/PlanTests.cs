@@ -106,6 +106,19 @@ namespace BL.Tests
             Assert.True(loaded.PlanDBL.AreNeededDosesInitialized(loaded.Plan));
         }
 
+        /// <summary>Two overlapping reads of a summed slice, then the same view at another size.</summary>
+        [Fact]
+        public void SummedCube_OverlappingReads_AndAnotherSize_GiveTheirOwnSums()
+        {
+            var loaded = Load(w => w.PlanDosePath);
+            IVolumeCube cube = loaded.PlanDBL.GetPlanDoseVolumeCube(loaded.Plan);
+            CoordinateSystem view = DoseTests.View(3);
+            System.Threading.Tasks.Task.WhenAll(cube.GetDataAsync(view, 5, 5, true), cube.GetDataAsync(view, 5, 5, true)).Wait();
+
+            Assert.Equal(25, cube.GetData(view, 5, 5).Length);
+            Assert.Equal(100, cube.GetData(view, 10, 10).Length);
+        }
+
         /// <summary>
         /// GetIsobarsInPatientCS ends in System.Windows.Point (WPF, not run here), so this follows its steps up to that point:
         /// the slice PlanDBL takes from the plan dose cube, Isobar.CreateIsobars on it, and each crossing placed in patient mm
