@@ -63,9 +63,10 @@ namespace BL
                 dc.DrawDrawing(dg);
             }
 
-            // render the visual "drawingVisual" to the target bitmap
+            // render the visual "drawingVisual" to the target bitmap, at 96 DPI so that its
+            // device-independent units are the pixels of _position_to_render
             RenderTargetBitmap target = 
-                new RenderTargetBitmap(_width, _height, _image_to_render.DpiX, _image_to_render.DpiY, PixelFormats.Default);
+                new RenderTargetBitmap(_width, _height, DPI, DPI, PixelFormats.Default);
             target.Render(drawingVisual);
             return target;
         }

@@ -76,8 +76,9 @@ namespace BL
 		{
 			Color32[] ct = GetLUT(_color_palette);
 			// The table is rebuilt on every call. Min must be below max for the scale and shift to
-			// be valid.
-			GetShiftAndScale(ct, _min, _max, out double scale, out double shift);
+			// be valid; otherwise white is returned, as for the callers' other errors.
+			if (!GetShiftAndScale(ct, _min, _max, out double scale, out double shift))
+				return Color.White;
 
 			Color32 color32 = GetColor32(ct, _min, _max, _value, scale, shift);
 
