@@ -585,8 +585,6 @@ namespace BL
         private IDictionary<Plane, CoordinateSystem> CreateCoordinateSystems()
         {
             // With no frames this returns an empty table, in which every lookup finds nothing.
-            if(!mFrames.Any())
-                return new SortedDictionary<Plane, CoordinateSystem>(PlaneComparer);
             var result = new SortedDictionary<Plane, CoordinateSystem>(PlaneComparer);
             foreach (CoordinateSystem cs in mFrames.Keys)
             {
