@@ -84,7 +84,8 @@ namespace BL.Tests
 
         /// <summary>
         /// Contours change while a rebuild runs, then while another runs and the services are disposed: the older
-        /// rebuild's grid is disposed and not used, and so is a grid finished after Dispose.
+        /// rebuild's grid is disposed and not used, and so is a grid finished after Dispose. The rebuilds run on the
+        /// thread pool that the other tests share, with a gated one blocking a thread, so they wait as long as those do.
         /// </summary>
         [Fact]
         public void OverlappingRebuilds_KeepTheNewestGrid_AndDisposeTheOthers()
@@ -95,18 +96,18 @@ namespace BL.Tests
             var services = new RoiCalculationServices(roi, gated);
 
             roi.ContoursList = new IContour[0];
-            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 1, TimeSpan.FromSeconds(5)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 1, TimeSpan.FromSeconds(20)));
             roi.ContoursList = new IContour[0];
-            Assert.True(SpinWait.SpinUntil(() => services.ReconstructionAvailable, TimeSpan.FromSeconds(5)));
+            Assert.True(SpinWait.SpinUntil(() => services.ReconstructionAvailable, TimeSpan.FromSeconds(20)));
             gated.Gate.Release();
-            Assert.True(SpinWait.SpinUntil(() => gated.Made[0].Disposed, TimeSpan.FromSeconds(5)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made[0].Disposed, TimeSpan.FromSeconds(20)));
             Assert.Equal(2, services.CalculateVolume());
 
             roi.ContoursList = new IContour[0];
-            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 3, TimeSpan.FromSeconds(5)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 3, TimeSpan.FromSeconds(20)));
             services.Dispose();
             gated.Gate.Release();
-            Assert.True(SpinWait.SpinUntil(() => gated.Made.All(made => made.Disposed), TimeSpan.FromSeconds(5)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.All(made => made.Disposed), TimeSpan.FromSeconds(20)));
             Assert.False(services.ReconstructionAvailable);
         }
 

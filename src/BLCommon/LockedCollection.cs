@@ -76,6 +76,17 @@ namespace BLCommon
             }
         }
 
+        /// <summary>
+        /// A copy of the items, taken under one lock.
+        /// </summary>
+        public List<T> ToList()
+        {
+            lock (mItems)
+            {
+                return new List<T>(mItems);
+            }
+        }
+
         public bool Remove(T _item)
         {
             lock (mItems)
