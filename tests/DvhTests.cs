@@ -100,8 +100,10 @@ namespace BL.Tests
 
                 Assert.True(SpinWait.SpinUntil(() => framework.DoseDBL.IsDoseInitialized(plan.Doses.Single()), TimeSpan.FromSeconds(20)));
                 Assert.Equal(24.0, RoiTests.WaitForVolume(structure_set_bl, box) ?? 0, 6);
-                IDVH dvh = framework.DataModel.GetDVH(box, plan);
-                Assert.True(SpinWait.SpinUntil(() => dvh.CumulativeHistogram != histogram && dvh.CalculationState == DVH_CALCULATION_STATE.SUCCESS, TimeSpan.FromSeconds(30)));
+                // The ROI's volume is set before the DVH updater, told of the same rebuild, adds the DVH.
+                IDVH dvh = null;
+                Assert.True(SpinWait.SpinUntil(() => (dvh = framework.DataModel.GetDVH(box, plan)) != null
+                    && dvh.CumulativeHistogram != histogram && dvh.CalculationState == DVH_CALCULATION_STATE.SUCCESS, TimeSpan.FromSeconds(30)));
                 histogram = dvh.CumulativeHistogram;
 
                 framework.CancelAdditionalPopulationAndRelease(plan).Wait();
