@@ -63,19 +63,19 @@ namespace Dicom
             var values = new object[Data.Length / size];
             for (int i = 0; i < values.Length; i++)
             {
-                int o = i * size;
+                int offset = i * size;
                 switch (vr)
                 {
-                    case "US": case "OW": values[i] = BitConverter.ToUInt16(Data, o); break;
-                    case "SS": values[i] = BitConverter.ToInt16(Data, o); break;
-                    case "UL": case "OL": values[i] = BitConverter.ToUInt32(Data, o); break;
-                    case "SL": values[i] = BitConverter.ToInt32(Data, o); break;
-                    case "FL": case "OF": values[i] = BitConverter.ToSingle(Data, o); break;
-                    case "FD": case "OD": values[i] = BitConverter.ToDouble(Data, o); break;
-                    case "SV": values[i] = BitConverter.ToInt64(Data, o); break;
-                    case "UV": values[i] = BitConverter.ToUInt64(Data, o); break;
-                    case "AT": values[i] = BitConverter.ToUInt16(Data, o).ToString("X4") + BitConverter.ToUInt16(Data, o + 2).ToString("X4"); break;
-                    default: values[i] = Data[o]; break;
+                    case "US": case "OW": values[i] = BitConverter.ToUInt16(Data, offset); break;
+                    case "SS": values[i] = BitConverter.ToInt16(Data, offset); break;
+                    case "UL": case "OL": values[i] = BitConverter.ToUInt32(Data, offset); break;
+                    case "SL": values[i] = BitConverter.ToInt32(Data, offset); break;
+                    case "FL": case "OF": values[i] = BitConverter.ToSingle(Data, offset); break;
+                    case "FD": case "OD": values[i] = BitConverter.ToDouble(Data, offset); break;
+                    case "SV": values[i] = BitConverter.ToInt64(Data, offset); break;
+                    case "UV": values[i] = BitConverter.ToUInt64(Data, offset); break;
+                    case "AT": values[i] = BitConverter.ToUInt16(Data, offset).ToString("X4") + BitConverter.ToUInt16(Data, offset + 2).ToString("X4"); break;
+                    default: values[i] = Data[offset]; break;
                 }
             }
             return values;

@@ -48,10 +48,10 @@ namespace Dicom.Imaging
             }
             else
             {
-                double a = options.BitDepth.MinimumValue * options.RescaleSlope + options.RescaleIntercept;
-                double b = options.BitDepth.MaximumValue * options.RescaleSlope + options.RescaleIntercept;
-                options.WindowWidth = System.Math.Abs(b - a) + 1;
-                options.WindowCenter = (a + b + 1) / 2;
+                double rescaled_minimum = options.BitDepth.MinimumValue * options.RescaleSlope + options.RescaleIntercept;
+                double rescaled_maximum = options.BitDepth.MaximumValue * options.RescaleSlope + options.RescaleIntercept;
+                options.WindowWidth = System.Math.Abs(rescaled_maximum - rescaled_minimum) + 1;
+                options.WindowCenter = (rescaled_minimum + rescaled_maximum + 1) / 2;
             }
             bool monochrome1 = DicomPixelData.Create(_dataset).PhotometricInterpretation == PhotometricInterpretation.Monochrome1;
             options.ColorMap = Enumerable.Range(0, 256).Select(i => (byte)(monochrome1 ? 255 - i : i)).Select(g => new Color32(255, g, g, g)).ToArray();

@@ -32,9 +32,9 @@ namespace Dicom.Imaging.Render
             bool packed = _bits == 8 && words.Length < _entries;
             for (int i = 0; i < _entries; i++)
             {
-                int w = packed ? i / 2 : i;
-                if (w < words.Length)
-                    channel[i] = (byte)(_bits != 8 ? words[w] >> 8 : packed ? words[w] >> (8 * (i % 2)) : words[w]);
+                int word = packed ? i / 2 : i;
+                if (word < words.Length)
+                    channel[i] = (byte)(_bits != 8 ? words[word] >> 8 : packed ? words[word] >> (8 * (i % 2)) : words[word]);
             }
             return channel;
         }
