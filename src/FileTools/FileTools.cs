@@ -1,4 +1,4 @@
-// PatientDBL.cs imports the FileTools namespace; nothing from it is used yet.
+// PatientDBL.cs imports the FileTools namespace, which declares no type.
 namespace FileTools
 {
 }
