@@ -667,7 +667,7 @@ namespace BL
         }
 
         /// <summary>
-        /// The selected IDs are structure-set IDs, despite the variable name. When an image is
+        /// The selected IDs are structure-set IDs. When an image is
         /// deleted, each structure set that referenced it is re-pointed to a stub image carrying
         /// the image's SOP instance UID. When a structure set is deleted, its own ID is skipped.
         /// </summary>
@@ -680,7 +680,7 @@ namespace BL
             var strset_ref_imgs = _context.DbStrSetRefImages
                 .Where(strset_ref_img => strset_ref_img.StructureSetID == _db_object.ID
                                          || strset_ref_img.ImageID == _db_object.ID);
-            List<long> image_ids = strset_ref_imgs
+            List<long> strset_ids = strset_ref_imgs
                 .Select(strset_ref_img => strset_ref_img.StructureSetID)
                 .Distinct()
                 .ToList();
@@ -692,14 +692,14 @@ namespace BL
             // appeared more than once.
             UniquePairs<long, long> pairs = new UniquePairs<long, long>();
             // create stub relation
-            foreach (long image_id in image_ids)
+            foreach (long strset_id in strset_ids)
             {
-                if (image_id != _db_object.ID)
+                if (strset_id != _db_object.ID)
                 {
                     long? stub_image_id = GetOrCreateStubImage(_db_object.SOPInstanceUID, _context);
                     if (stub_image_id != null)
                     {
-                        pairs.AddPair(image_id, stub_image_id.Value);
+                        pairs.AddPair(strset_id, stub_image_id.Value);
                     }
                 }
             }
@@ -934,14 +934,14 @@ namespace BL
         /// This drops a plan's links to stub structure sets. The stub itself is removed only when
         /// no other plan still points to it.
         /// </summary>
-        private static void DeletePlanToStubStrSetRelations(DbObject _plan_object_id, rtmedes_dbEntities _context)
+        private static void DeletePlanToStubStrSetRelations(DbObject _plan_object, rtmedes_dbEntities _context)
         {
             if (_context == null)
             {
                 throw new NullReferenceException();
             }
             var plan_to_strset_records_to_delete = _context.DbPlanStubStrSets
-                .Where(plan_to_stub_streset => plan_to_stub_streset.PlanID == _plan_object_id.ID);
+                .Where(plan_to_stub_streset => plan_to_stub_streset.PlanID == _plan_object.ID);
             if (plan_to_strset_records_to_delete.Any() == false)
             {
                 return;
@@ -958,7 +958,7 @@ namespace BL
             // filter is what keeps this plan's own pending links out of the count.
             if (_context.DbPlanStubStrSets.Where(
                     plan_to_stub_streset => stub_strset_ids.Contains(plan_to_stub_streset.StubStructureSetID)
-                                            && plan_to_stub_streset.PlanID != _plan_object_id.ID).Any() == false)
+                                            && plan_to_stub_streset.PlanID != _plan_object.ID).Any() == false)
             {
                 DeleteStubStructureSet(old_sop_instance_uid, _context);
             }
@@ -1022,7 +1022,7 @@ namespace BL
         }
 
         private static IEnumerable<int> GetDosePlanBeamNumbers(
-            long _dose_object_ids, long _plan_object_id, rtmedes_dbEntities _context)
+            long _dose_object_id, long _plan_object_id, rtmedes_dbEntities _context)
         {
             if (_context == null)
             {
@@ -1030,7 +1030,7 @@ namespace BL
             }
             return _context.DbDoseBeams
                 .Where(dose_beam =>
-                    dose_beam.DoseID == _dose_object_ids && dose_beam.Beam.PlanObjectID == _plan_object_id)
+                    dose_beam.DoseID == _dose_object_id && dose_beam.Beam.PlanObjectID == _plan_object_id)
                 .Select(dose_beam => dose_beam.Beam.Number.Value);
         }
 
@@ -1243,23 +1243,23 @@ namespace BL
             {
                 throw new NullReferenceException();
             }
-            var stub_plan =
+            var stub_beam =
                 _context.DbStubBeams
                     .Where(record => record.StubPlanObjectID == stub_plan_object_id && record.Number == _beam_number)
                     .FirstOrDefault();
 
-            if (stub_plan == null)
+            if (stub_beam == null)
             {
-                stub_plan = new DbStubBeam
+                stub_beam = new DbStubBeam
                 {
                     Number = _beam_number,
                     StubPlanObjectID = stub_plan_object_id
                 };
-                _context.DbStubBeams.Add(stub_plan);
+                _context.DbStubBeams.Add(stub_beam);
                 _context.ChangeTracker.DetectChanges();
                 _context.SaveChanges();
             }
-            return stub_plan.ID;
+            return stub_beam.ID;
         }
 
         /// <summary>
@@ -1645,9 +1645,9 @@ namespace BL
             var db_dose_stub_beams = new List<DbDoseStubBeam>();
             foreach (long stub_beam_id in _stub_beam_ids)
             {
-                DbDoseStubBeam db_dose_stub_plan =
+                DbDoseStubBeam db_dose_stub_beam =
                     new DbDoseStubBeam { DoseID = dose_object_id, StubBeamID = stub_beam_id };
-                db_dose_stub_beams.Add(db_dose_stub_plan);
+                db_dose_stub_beams.Add(db_dose_stub_beam);
             }
             _context.DbDoseStubBeams.AddRange(db_dose_stub_beams);
             _context.ChangeTracker.DetectChanges();
@@ -1969,20 +1969,20 @@ namespace BL
             foreach (var ref_image in _structure_set.ReferencedContourImages)
             {
                 string image_sop_instance_uid = ref_image.Item1;
-                var image = _context.DbImages
+                var image_ids = _context.DbImages
                     .Where(image_record => image_record.Object.SOPInstanceUID == image_sop_instance_uid)
                     .Select(image_record => image_record.ObjectID);
-                if (image.Any())
+                if (image_ids.Any())
                 {
-                    long ref_image_record = image.FirstOrDefault();
-                    strset_ref_imgs.AddPair(_object_ID, ref_image_record);
+                    long ref_image_id = image_ids.FirstOrDefault();
+                    strset_ref_imgs.AddPair(_object_ID, ref_image_id);
                 }
                 else
                 {
-                    long? ref_stub_image_record = GetOrCreateStubImage(image_sop_instance_uid, _context);
-                    if (ref_stub_image_record != null)
+                    long? ref_stub_image_id = GetOrCreateStubImage(image_sop_instance_uid, _context);
+                    if (ref_stub_image_id != null)
                     {
-                        strset_ref_stub_imgs.AddPair(_object_ID, ref_stub_image_record.Value);
+                        strset_ref_stub_imgs.AddPair(_object_ID, ref_stub_image_id.Value);
                     }
                 }
             }
