@@ -642,7 +642,7 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 					// Takes the larger maximum of the object IDs in the two tables. An ID stored
 					// on a file can therefore count even without a matching object, and empty
 					// tables give 0.
-					long max_object_id_file_table = db_context.DbFiles.Max(f => (long?)f.ObjectId) ?? 0;
+					long max_object_id_file_table = db_context.DbFiles.Max(f => f.ObjectId) ?? 0;
 					long max_object_id_object_table = db_context.DbObjects.Max(o => (long?)o.ID) ?? 0;
 
 					return Math.Max(max_object_id_file_table, max_object_id_object_table);
@@ -783,11 +783,11 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 
 		public string GetFullDbPath()
 		{
-			var b = GetConnectionStringBuilder(true);
+			var builder = GetConnectionStringBuilder(true);
 			string res_path = string.Empty;
-			if (b != null)
+			if (builder != null)
 			{
-				res_path = string.Format("{0}\\{1}", b.DataSource, b.InitialCatalog);
+				res_path = string.Format("{0}\\{1}", builder.DataSource, builder.InitialCatalog);
 			}
 
 			return res_path;
@@ -1400,15 +1400,12 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 			using (SqlCommand command = new SqlCommand(string.Format(@"SELECT TABLE_NAME FROM INFORMATION_SCHEMA.TABLES
 					WHERE TABLE_NAME = @TableName"), DbSrvrConnectionSql))
 			{
-				object v = nameof(DbVersion);
-				if (v == null)
-					throw new System.NullReferenceException();
-				command.Parameters.Add("@TableName", System.Data.SqlDbType.VarChar, -1).Value = v;
+				command.Parameters.Add("@TableName", System.Data.SqlDbType.VarChar, -1).Value = nameof(DbVersion);
 
-				object release = command.ExecuteScalar();
+				object table_name = command.ExecuteScalar();
 				// ExecuteScalar returns null when no row matches, so any returned name means that
 				// the table exists.
-				return ((release == null) ? 0 : 1) != 0;
+				return table_name != null;
 			}
 		}
 
@@ -1479,10 +1476,10 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 				// create command
 				using (SqlCommand command = new SqlCommand(string.Format(@"SELECT database_id FROM sys.databases WHERE Name = @DbName"), DbSrvrConnectionSql))
 				{
-					var v = DataFramework.SetupBL.GetDbName();
-					if (v == null)
+					var db_name = DataFramework.SetupBL.GetDbName();
+					if (db_name == null)
 						throw new System.NullReferenceException();
-					command.Parameters.Add("@DbName", System.Data.SqlDbType.VarChar, -1).Value = v;
+					command.Parameters.Add("@DbName", System.Data.SqlDbType.VarChar, -1).Value = db_name;
 
 					// execute T-SQL command
 					object answer = command.ExecuteScalar();
@@ -1846,9 +1843,9 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 				// All existing version rows are removed before one new row is added, so the table
 				// holds a single version afterwards.
 				var version_records = _db.DbVersions.ToList();
-				foreach (var _v in version_records)
+				foreach (var version_record in version_records)
 				{
-					_db.DbVersions.Remove(_v);
+					_db.DbVersions.Remove(version_record);
 				}
 
 				var new_version_record = DbVersion(_new_db_version);
