@@ -253,7 +253,7 @@ CREATE NONCLUSTERED INDEX [_dta_index__dta_mv_18_10_974626515__K1] ON [dbo].[_dt
 			foreach (var model_folder in model_folders)
 			{
 				// A null lock state reads as 2 and a null lock time as DateTime.MinValue.
-				yield return new FolderInfo(model_folder.SymbolicName, model_folder.Path, model_folder.LockedState ?? 2, model_folder.LockedSince ?? new DateTime());
+				yield return new FolderInfo(model_folder.SymbolicName, model_folder.Path, model_folder.LockedState ?? (int)LockedState.Locked, model_folder.LockedSince ?? new DateTime());
 			}
 		}
 
