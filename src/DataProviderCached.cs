@@ -33,18 +33,18 @@ namespace BL
 		{
 			IRawFrameData raw_frame_data;
 
-			ErrorCode success = ErrorCode.EOK;
+			ErrorCode error_code = ErrorCode.EOK;
 			// A null id returns ENullArgument with no data and reads nothing.
 			if (_id == null)
 			{
 				raw_frame_data = null;
-				success = ErrorCode.ENullArgument;
+				error_code = ErrorCode.ENullArgument;
 			}
 			else if (!FetchFromFrameCache(_id, out raw_frame_data))
 				return ReadFrameData(_id);
 
 			// return from cache, do not cache again
-			return new DataProviderFrameInfo { FrameData = raw_frame_data, ErrorCode = success };
+			return new DataProviderFrameInfo { FrameData = raw_frame_data, ErrorCode = error_code };
 		}
 
 		/// <summary>
@@ -57,14 +57,14 @@ namespace BL
 		/// </param>
 		public async Task<DataProviderFrameInfo> GetFrameDataAsync(IRawFrameID _id, bool _try_again)
 		{
-			ErrorCode ErrorCodeTemp = ErrorCode.EOK;
+			ErrorCode error_code = ErrorCode.EOK;
 
 			IRawFrameData raw_frame_data;
 
 			if (_id == null)
 			{
 				raw_frame_data = null;
-				ErrorCodeTemp = ErrorCode.ENullArgument;
+				error_code = ErrorCode.ENullArgument;
 			}
 			else
 			{
@@ -107,12 +107,12 @@ namespace BL
 					// The cache is checked again after waiting. A frame still missing gives
 					// EFrameNotAvailable.
 					if (!FetchFromFrameCache(_id, out raw_frame_data))
-						ErrorCodeTemp = ErrorCode.EFrameNotAvailable;
+						error_code = ErrorCode.EFrameNotAvailable;
 				} // is available
 			} // id not null
 
 			// return from cache, do not cache again
-			return new DataProviderFrameInfo { FrameData = raw_frame_data, ErrorCode = ErrorCodeTemp };
+			return new DataProviderFrameInfo { FrameData = raw_frame_data, ErrorCode = error_code };
 		}
 
 		public IDictionary<IRawFrameID, Task<IRawFrameID>> GetInitializationTasks()
@@ -196,11 +196,11 @@ namespace BL
 			IRawFrameData raw_frame_data=null;
 
 			// This stays ENullArgument when a bulk read does not contain the requested id.
-			ErrorCode success = ErrorCode.ENullArgument;
+			ErrorCode error_code = ErrorCode.ENullArgument;
 
 			if (RawDataProvider == null)
 			{
-				success = ErrorCode.EDataProviderNotSet;
+				error_code = ErrorCode.EDataProviderNotSet;
 				raw_frame_data = null;
 			}
 			else
@@ -214,12 +214,12 @@ namespace BL
 					ReadAllFrames();
 
 					if (FetchFromFrameCache(_id, out raw_frame_data))
-						success = ErrorCode.EOK;
+						error_code = ErrorCode.EOK;
 				}
 			}
 
 			// again, do not recache cached frame
-			return new DataProviderFrameInfo { FrameData = raw_frame_data, ErrorCode = success };
+			return new DataProviderFrameInfo { FrameData = raw_frame_data, ErrorCode = error_code };
 		}
 
 		async Task<DataProviderFrameInfo> ReadFrameDataAsync(IRawFrameID _id)
@@ -247,14 +247,14 @@ namespace BL
 				{
 					errorcode = ErrorCode.ENullArgument;
 
-					foreach (var fdpir in RawDataProvider.GetAllFramesRawData())
+					foreach (var frame_pair in RawDataProvider.GetAllFramesRawData())
 					{
-						AddToFrameCache(fdpir.id, fdpir.raw_frame_data);
+						AddToFrameCache(frame_pair.id, frame_pair.raw_frame_data);
 						// one of the frames is the frame we are looking for
-						if (fdpir.id == _id)
+						if (frame_pair.id == _id)
 						{
-							raw_frame_data = fdpir.raw_frame_data;
-							errorcode = ErrorCode.EOK; ;
+							raw_frame_data = frame_pair.raw_frame_data;
+							errorcode = ErrorCode.EOK;
 						}
 					}
 				}
@@ -287,9 +287,9 @@ namespace BL
 			// itself takes no lock.
 			lock (this)
 			{
-				foreach (var fdpir in RawDataProvider.GetAllFramesRawData())
+				foreach (var frame_pair in RawDataProvider.GetAllFramesRawData())
 				{
-					AddToFrameCache(fdpir.id, fdpir.raw_frame_data);
+					AddToFrameCache(frame_pair.id, frame_pair.raw_frame_data);
 				}
 			}
 		}
