@@ -65,14 +65,14 @@ namespace BL
             HashSet<Object> list = null;
             if (Dictionary.TryGetValue(_key_object, out list) == true)
             {
-                Object obj = GetObject<T>(list).FirstOrDefault();
-                var res = list.Remove(obj);
+                Object relation_object = GetObject<T>(list).FirstOrDefault();
+                var removed = list.Remove(relation_object);
                 if (Dictionary[_key_object].Any() == false)
                 {
                     Dictionary.Remove(_key_object);
                 }
 
-                return res;
+                return removed;
             }
             return false;
         }

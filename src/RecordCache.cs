@@ -31,7 +31,7 @@ namespace BL {
 
         public event EventHandler<AddedEventArgs<Object>> RecordAdded;
 
-        public void InsertRecord(IDataCommon _data_object, FileProperties _fileInfopath, DCMInfo? _dcmInfo) {
+        public void InsertRecord(IDataCommon _data_object, FileProperties _fileInfo, DCMInfo? _dcmInfo) {
             lock (mCacheLock) {
                 // Strictly greater, so the cache can reach MaxCacheSize+1 entries, and concurrent
                 // producers that passed the check can push it further before they block.
@@ -45,7 +45,7 @@ namespace BL {
             WorkerStopSignal.WaitOne();
 
             lock (mCacheLock) {
-                var el = new RecordCacheElement(_data_object, _fileInfopath, _dcmInfo);
+                var el = new RecordCacheElement(_data_object, _fileInfo, _dcmInfo);
                 mCache.Add(new Tuple<RecordElementAction, Object>(RecordElementAction.AddObject, el));
                 NotifyRecordAdded(el);
             }
