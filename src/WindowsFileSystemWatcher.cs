@@ -97,7 +97,7 @@ namespace BL
         /// </summary>
         private void OnChanged(object sender, FileSystemEventArgs e)
         {
-            var w = sender as FileSystemWatcher;
+            var watcher = sender as FileSystemWatcher;
 
             if(sender == null)
             {
@@ -106,7 +106,7 @@ namespace BL
 
             var change = new FileSystemChange();
             change.Change = FileSystemChange.ChangeType.CHANGED;
-            var folder = w.Path;
+            var folder = watcher.Path;
             var file = e.FullPath;
             change.Path = new FilePath(folder, BLCommon.FileCommon.GetRelativePath(folder, file));
 
@@ -115,7 +115,7 @@ namespace BL
 
         private void OnCreated(object sender, FileSystemEventArgs e)
         {
-            var w = sender as FileSystemWatcher;
+            var watcher = sender as FileSystemWatcher;
 
             if (sender == null)
             {
@@ -123,7 +123,7 @@ namespace BL
             }
              var change = new FileSystemChange();
             change.Change = FileSystemChange.ChangeType.CREATED;
-            var folder = w.Path;
+            var folder = watcher.Path;
             var file = e.FullPath;
             change.Path = new FilePath(folder, BLCommon.FileCommon.GetRelativePath(folder, file));
             FileSystemChanges.AddFileSystemChange(change);
@@ -131,7 +131,7 @@ namespace BL
 
         private void OnDeleted(object sender, FileSystemEventArgs e)
         {
-            var w = sender as FileSystemWatcher;
+            var watcher = sender as FileSystemWatcher;
 
             if (sender == null)
             {
@@ -140,7 +140,7 @@ namespace BL
 
             var change = new FileSystemChange();
             change.Change = FileSystemChange.ChangeType.DELETED;
-            var folder = w.Path;
+            var folder = watcher.Path;
             var file = e.FullPath;
             change.Path = new FilePath(folder, BLCommon.FileCommon.GetRelativePath(folder, file));
             FileSystemChanges.AddFileSystemChange(change);
@@ -148,7 +148,7 @@ namespace BL
 
         private void OnRenamed(object sender, RenamedEventArgs e)
         {
-            var w = sender as FileSystemWatcher;
+            var watcher = sender as FileSystemWatcher;
 
             if (sender == null)
             {
@@ -157,7 +157,7 @@ namespace BL
 
             var change = new FileSystemChange();
             change.Change = FileSystemChange.ChangeType.RENAMED;
-            var folder = w.Path;
+            var folder = watcher.Path;
             var file = e.FullPath;
             change.Path = new FilePath(folder, BLCommon.FileCommon.GetRelativePath(folder, file));
             var old_file = e.OldFullPath;
