@@ -97,14 +97,14 @@ namespace BL
         _action.ProgressMax = total_file_number;
       }
       
-      IStorageServices ss = new WindowsStorageServices();
+      IStorageServices storage_services = new WindowsStorageServices();
       var now_date = System.DateTime.Today;
       // Gives a yyyyMMdd folder prefix, for example 20240305_PatientName.
       string today = now_date.Year.ToString() + now_date.Month.ToString("00") + now_date.Day.ToString("00");
       // The {0} placeholder takes the patient folder name and {1} takes the file name.
       string file_path_format = _output_path + Path.DirectorySeparatorChar + today + "_{0}" + Path.DirectorySeparatorChar + "{1}";
       string folder_name_decoration_format = "{0}_";
-      bool export_result = ExportPatientData(merged_data_common_dictionary, ss, file_path_format, folder_name_decoration_format, _name_not_available, _action);
+      bool export_result = ExportPatientData(merged_data_common_dictionary, storage_services, file_path_format, folder_name_decoration_format, _name_not_available, _action);
 
       EndExport();
 
@@ -139,7 +139,7 @@ namespace BL
         }
 
         int folder_name_decorator = 1;
-        bool copy_start = false;
+        bool skip_patient = false;
         string temp_folder_name = patient_name_valid;
 
         // When the target folder exists, "{0}_" is put in front of the name and numbered from 02,
@@ -161,12 +161,12 @@ namespace BL
           // name is reported as a status entry.
           if (!_storage_services.GetValidFolderName(temp_folder_name, out temp_folder_name))
           {
-            copy_start = true;
+            skip_patient = true;
             break;
           }
         }
 
-        if (copy_start)
+        if (skip_patient)
         {
           if (_action != null)
           {
@@ -258,19 +258,19 @@ namespace BL
 
       // Add STR file to export list
 
-      IStructureSet str = _plan.StructureSet;
-      if (str != null && str.CompletenessStateInterface.CompletenessState == CompletenessStateType.Complete)
+      IStructureSet structure_set = _plan.StructureSet;
+      if (structure_set != null && structure_set.CompletenessStateInterface.CompletenessState == CompletenessStateType.Complete)
       {
-        plan_info.Add(str);
+        plan_info.Add(structure_set);
       }
 
       // Add CT images to export list
 
-      if (str != null && str.ReferencedContourImages?.Count > 0)
+      if (structure_set != null && structure_set.ReferencedContourImages?.Count > 0)
       {
         // Item2 of each referenced contour image is the image object; null entries are skipped
         // below.
-        var images = str.ReferencedContourImages.Select(x => x.Item2);
+        var images = structure_set.ReferencedContourImages.Select(x => x.Item2);
 
         foreach (var contour_image in images)
         {

@@ -31,12 +31,12 @@ namespace BL
     /// This method exports planning asset and associated files of patient to the destination provided
     /// </summary>
     /// <param name="patient_data">Patient to export</param>
-    /// <param name="_storage_path">Root output path for the exported files</param>
+    /// <param name="_storage_services">File operations used for the export</param>
     /// <param name="_file_path_format">File and directory format <see cref="string.Format()"/>. Format argument is filename</param>
     /// <param name="_folder_name_decoration_format">Folder name decoration <see cref="string.Format()"/></param>
     /// <param name="_name_not_available">Default name when patient name not available</param>
     /// <param name="_action">Action object for status updates. Caller can pass null value, if the (s)he does not want receive update notifications</param>
     /// <returns></returns>
-    bool ExportPatientData(IDictionary<IPatient, HashSet<IDataCommon>> patient_data, IStorageServices _storage_path, string _file_path_format, string _folder_name_decoration_format, string _name_not_available, IAction _action);
+    bool ExportPatientData(IDictionary<IPatient, HashSet<IDataCommon>> patient_data, IStorageServices _storage_services, string _file_path_format, string _folder_name_decoration_format, string _name_not_available, IAction _action);
   }
 }
