@@ -30,10 +30,10 @@ namespace BL
       if (_modality_name == null)
         return -1;
 
-      int modality_name_first_key;
-      if (this.mModalityCodes.TryGetValue(_modality_name, out modality_name_first_key))
+      int modality_name_id;
+      if (this.mModalityCodes.TryGetValue(_modality_name, out modality_name_id))
       {
-        return modality_name_first_key;
+        return modality_name_id;
       }
 
       // Any unlisted name, including an empty one, ranks after all known codes.
