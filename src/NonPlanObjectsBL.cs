@@ -74,12 +74,12 @@ namespace BL
 
             // Lazy query over all current plans of this patient. It is enumerated by both the
             // foreach and Count().
-            var plans_with_sset =
+            var patient_plans =
                 _data_model.GetPlans()
                 .Where(plan => plan.Patient == _patient);
 
             // Subscribe to all plans CompletenessState property change.
-            foreach (var plan in plans_with_sset)
+            foreach (var plan in patient_plans)
 
             {
                 RegisterPlanEvents(plan);
@@ -87,7 +87,7 @@ namespace BL
 
             // The set is rebuilt only when the patient has at least one plan. Without plans, the
             // set computed above is kept as is.
-            if (plans_with_sset.Count() > 0)
+            if (patient_plans.Count() > 0)
             {
                 SetObjects();
             }
