@@ -39,7 +39,7 @@ namespace BL
             foreach (var change in _changes)
             {
                 // A folder stands for the files under it.
-                bool folder = Directory.Exists(change.Path.FullPath());
+                bool is_folder = Directory.Exists(change.Path.FullPath());
                 if (change.Change == FileSystemChange.ChangeType.RENAMED)
                 {
                     removed.Add(change.PreviousPath);
@@ -48,7 +48,7 @@ namespace BL
                         removed.Add(new FilePath(change.Path.Root, Path.Combine(change.PreviousPath.Relative, file)));
                         added.Add(new FilePath(change.Path.Root, Path.Combine(change.Path.Relative, file)));
                     }
-                    if (folder)
+                    if (is_folder)
                     {
                         mDatabaseBL?.ModifyFolderPath(change.Path.Root, FileCommon.EndPathBySeparator(change.PreviousPath.Relative), FileCommon.EndPathBySeparator(change.Path.Relative));
                     }
@@ -77,7 +77,7 @@ namespace BL
                 {
                     added.Add(change.Path);
                 }
-                else if (folder && change.Change == FileSystemChange.ChangeType.CREATED)
+                else if (is_folder && change.Change == FileSystemChange.ChangeType.CREATED)
                 {
                     added.AddRange(Directory.EnumerateFiles(change.Path.FullPath(), "*", SearchOption.AllDirectories).Select(file => new FilePath(change.Path.Root, FileCommon.GetRelativePath(change.Path.Root, file))));
                 }
