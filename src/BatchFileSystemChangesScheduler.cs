@@ -65,7 +65,7 @@ namespace BL
                 //  If data change, then a batch interval has started.
                 //  If stop requested, we are done - Stop now !
                 //  Else, if timed out, then end of batch.
-                var which = WaitHandle.WaitAny(new WaitHandle[] { Changes.ChangeSignal, StopRequested });
+                WaitHandle.WaitAny(new WaitHandle[] { Changes.ChangeSignal, StopRequested });
 
                 // Waits out the batch window after the first signal. A stop during the window
                 // returns without sending queued changes.

@@ -209,7 +209,6 @@ namespace BL
         /// </summary>
         public bool IsFolderUnlocked(string _folder_path)
         {
-            List<BLCommon.FolderInfo> setup_folders = new List<BLCommon.FolderInfo>();
             return (SetupBL?.GetFoldersInfoToWatch()).Where(folder => folder.Path == _folder_path && folder.LockedState == 0).Any();
         }
 
