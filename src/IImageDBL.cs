@@ -1,7 +1,4 @@
 using MathNet.Spatial.Euclidean;
-using MathNet.Spatial.Euclidean;
-using MathNet.Spatial.Euclidean;
-using Usuals;
 using Usuals;
 using DM;
   

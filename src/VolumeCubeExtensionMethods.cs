@@ -3,7 +3,6 @@ using System.Linq;
 using System.Windows;
 using MathNet.Spatial.Euclidean;
 using DM;
-using MathNet.Spatial.Euclidean;
 using BaseMath;
 using System.Windows.Media;
 using System.Threading.Tasks;
