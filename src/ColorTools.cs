@@ -24,8 +24,7 @@ namespace BL
 			else
 				colors = GetGrayScaleColors(256);
 
-			byte colorCounter = 0;
-			for (int ind = 0; ind <= 255; ind++, colorCounter++)
+			for (int ind = 0; ind <= 255; ind++)
 			{
 				lut[ind] = new Color32(colors[ind].A, colors[ind].R, colors[ind].G, colors[ind].B);
 			}
@@ -49,8 +48,7 @@ namespace BL
 
 			// Precalculated over the full range of the bit depth, so lookups outside that range
 			// are not covered.
-			var pLud = new PrecalculatedLUT(lut, _rendering_options.BitDepth.MinimumValue, _rendering_options.BitDepth.MaximumValue);
-			return pLud;
+			return new PrecalculatedLUT(lut, _rendering_options.BitDepth.MinimumValue, _rendering_options.BitDepth.MaximumValue);
 		}
 
 		/// <summary>

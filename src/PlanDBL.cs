@@ -404,9 +404,7 @@ namespace BL
             // dose colouring through this method.
             IColorPallete color_pallete = new ColorPalleteDose();
             color_pallete.ColorPallete = ColorPalette.JET_TRANSPARENT;
-            ImageSource pdvc_image;
-            pdvc_image = pdvc.GetImageSource(_3D_to_pixel, _width, _height, color_pallete);
-            return pdvc_image;
+            return pdvc.GetImageSource(_3D_to_pixel, _width, _height, color_pallete);
         }
         /// <summary>
         /// Gets the dose image for the specified plan asynchronously.
@@ -446,11 +444,9 @@ namespace BL
             }
             IColorPallete color_pallete = new ColorPalleteDose();
             color_pallete.ColorPallete = ColorPalette.JET_TRANSPARENT;
-            ImageSource pdvc_image;
             // _try_again is passed through to the cube, which decides whether its data preparation
             // task is restarted.
-            pdvc_image = await pdvc.GetImageSourceAsync(_3D_to_pixel, _width, _height, color_pallete, _try_again);
-            return pdvc_image;
+            return await pdvc.GetImageSourceAsync(_3D_to_pixel, _width, _height, color_pallete, _try_again);
         }
         /// <summary>
         /// Gets the distance to the closest frame.
@@ -900,14 +896,13 @@ namespace BL
             {
                 return null;
             }
-            RawDataAttributes<double> raw_data_attr = new RawDataAttributes<double>()
+            return new RawDataAttributes<double>()
             {
                 CoordinateSystem = cs_data,
                 Width = width_data,
                 Height = height_data,
                 Data = pdvc.GetData(_cs, width_data, height_data)
             };
-            return raw_data_attr;
         }
         /// <summary>
         /// Gets the dose data that are available for the specified plan and dose image coordinate system asynchronously.
@@ -1048,8 +1043,7 @@ namespace BL
         { 
             // Two decimals, with midpoints away from zero. For example, 1.125 becomes 1.13 and
             // -1.125 becomes -1.13.
-            double rounded_val = Math.Round(_value, 2, MidpointRounding.AwayFromZero);
-            return rounded_val;
+            return Math.Round(_value, 2, MidpointRounding.AwayFromZero);
         }
         /// <summary>
         /// Handles the DataUpdated event of the VolumeCube.

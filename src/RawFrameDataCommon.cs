@@ -36,14 +36,12 @@ namespace BL
 				return null;
 			}
 
-			RawFrameData raw_frame = new RawFrameData(
+			return new RawFrameData(
 				render_pixel_data,
 				dicom_render_option,
 				dicom_pixel_data,
 				dicom_pixel_data.Dataset.Contains(Dicom.DicomTag.RedPaletteColorLookupTableData)
-			); ;
-
-			return raw_frame;
+			);
 		}
 
 		/// <summary>

@@ -124,8 +124,7 @@ namespace BL
             {
                 return null;
             }
-            var coordinateSystem = DataFramework.ImageDBL.GetCoordinateSystemFromImage(image);
-            return coordinateSystem;
+            return DataFramework.ImageDBL.GetCoordinateSystemFromImage(image);
         }
 
         public IEnumerable<MathNet.Spatial.Euclidean.Plane> GetImagePlanes(ISeries _series)
@@ -133,8 +132,7 @@ namespace BL
             var images = GetImages(_series.Objects);
             // Images whose plane cannot be built are skipped, for example when the row and column
             // are parallel.
-            var imagePlanes = images.Where(image => GetImagePlane(image) != null).Select(image => GetImagePlane(image).Value);
-            return imagePlanes;
+            return images.Where(image => GetImagePlane(image) != null).Select(image => GetImagePlane(image).Value);
         }
 
         public void ClearCache(ISeries _series)
@@ -191,9 +189,7 @@ namespace BL
 
             // Frame numbers follow the sorted order that ImagePlanesComparer gives the image
             // coordinate systems, not the order of the series objects.
-            var pos = objs.ElementAt(_frame).Key as MathNet.Spatial.Euclidean.CoordinateSystem;
-
-            return pos;
+            return objs.ElementAt(_frame).Key as MathNet.Spatial.Euclidean.CoordinateSystem;
         }
 
         public double? GetSliceLocation(ISeries _series, int _frame)
@@ -415,8 +411,7 @@ namespace BL
                 if (info.SourceAvailable)
                 {
                     // Opens the first available source, at frame 0.
-                    DicomImage im = new DicomImage(info.Source, 0);
-                    return im;
+                    return new DicomImage(info.Source, 0);
                 }
             }
 
@@ -447,8 +442,7 @@ namespace BL
                 var origin = _image.Position;
                 var orientationRow = _image.OrientationRow;
                 var orientationColumn = _image.OrientationColumn;
-                var plane = new MathNet.Spatial.Euclidean.Plane(origin, orientationRow.CrossProduct(orientationColumn));
-                return plane;
+                return new MathNet.Spatial.Euclidean.Plane(origin, orientationRow.CrossProduct(orientationColumn));
             }
             catch
             {
