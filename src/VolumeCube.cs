@@ -156,7 +156,7 @@ namespace BL
             // locking.
             Parallel.For(0, _width * _height, i =>
             {
-                dData[i] = (double)((double)nData[i] * frameData.RescaleSlope + frameData.RescaleIntercept);
+                dData[i] = (double)nData[i] * frameData.RescaleSlope + frameData.RescaleIntercept;
             });
             return dData;
         }
@@ -183,7 +183,7 @@ namespace BL
             double[] dData = new double[_width * _height];
             Parallel.For(0, _width * _height, i =>
             {
-                dData[i] = (double)((double)nData[i] * frameData.RescaleSlope + frameData.RescaleIntercept);
+                dData[i] = (double)nData[i] * frameData.RescaleSlope + frameData.RescaleIntercept;
             });
             return dData;
         }
