@@ -22,13 +22,13 @@ namespace BL
 
             foreach (var value in _data)
             {
-                double dose = (value - _lower) / _bin_size;
+                double bin_position = (value - _lower) / _bin_size;
                 // Casting truncates toward zero, so values just under the lower bound would land
                 // in bin 0; the check below moves them to -1.
-                int bin_index = (int)dose;
+                int bin_index = (int)bin_position;
 
-                if (dose < 0) bin_index = -1;
-                else if (dose >= _num_of_bins) bin_index = _num_of_bins;
+                if (bin_position < 0) bin_index = -1;
+                else if (bin_position >= _num_of_bins) bin_index = _num_of_bins;
 
                 histogram[bin_index]++;
             }

@@ -110,9 +110,9 @@ namespace BL {
 
             if (dicom_image == null) return null;
 
-            var rawDataProvider = new RawFrameDataCommon();
+            var frame_data_common = new RawFrameDataCommon();
 
-            return rawDataProvider.CreateRawFrameData(dicom_image, frame, out _error);
+            return frame_data_common.CreateRawFrameData(dicom_image, frame, out _error);
         }
 
         private Dicom.Imaging.DicomImage GetDicomImage(IImage _image, out ErrorCode _error) {

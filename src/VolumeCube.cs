@@ -95,9 +95,9 @@ namespace BL
         /////////////////////////////////////////////////////////////////////////
         override public double? GetValue3Linear(Point3D _pt3)
         {
-            double lParam;
+            double position;
             CoordinateSystem cs1, cs2;
-            GetOutlyingFrames(_pt3, out cs1, out cs2, out lParam);
+            GetOutlyingFrames(_pt3, out cs1, out cs2, out position);
             if (cs1 == null || cs2 == null)
                 return null;
             IRawFrameID frameID1, frameID2;
@@ -107,18 +107,18 @@ namespace BL
                 return null;
             Point3D pt1 = cs1.Invert().Transform(_pt3);
             Point3D pt2 = cs2.Invert().Transform(_pt3);
-            double? dif1 = GetValue(pt1, frameID1);
-            double? dif2 = GetValue(pt2, frameID2);
-            if(dif1.HasValue && dif2.HasValue)
+            double? value1 = GetValue(pt1, frameID1);
+            double? value2 = GetValue(pt2, frameID2);
+            if(value1.HasValue && value2.HasValue)
             {
                 // The position weights the first frame, so a position of 1 gives the value of the
                 // first frame only. Example: position 0.25 with values 100 and 200 gives 25 + 150
                 // = 175.
-                double? _retValue1 = dif1 * lParam;
-                double? _retValue2 = dif2 * (1.0 - lParam);
-                if(_retValue1 == null || _retValue2 == null)
+                double? weighted_value1 = value1 * position;
+                double? weighted_value2 = value2 * (1.0 - position);
+                if(weighted_value1 == null || weighted_value2 == null)
                     return null;
-                return _retValue1 + _retValue2;
+                return weighted_value1 + weighted_value2;
             }
             return null;
         }

@@ -237,11 +237,11 @@ namespace BL
             int top = (int)_rectangle.Top;
             Parallel.For(0, h, y =>
                 {
-                    int from = y * w;
+                    int result_start = y * w;
                     int came_from = (top + y) * _data_width + left;
                     for (int i = 0; i < w; ++i)
                     {
-                        result_data[from + i] = _original_data[came_from + i];
+                        result_data[result_start + i] = _original_data[came_from + i];
                     }
                 });
             return result_data;

@@ -142,7 +142,7 @@ namespace BL
                 return data;
             }
 
-            double[] tmp_data = new double[data_size];
+            double[] sum_data = new double[data_size];
             
             foreach (var cube in VolumeCubes)
             {
@@ -151,7 +151,7 @@ namespace BL
                 {
                     // Each index is written by one iteration only, so the parallel add does not
                     // race within a single cube.
-                    Parallel.For(0, data_size, i => tmp_data[i] += data[i]);
+                    Parallel.For(0, data_size, i => sum_data[i] += data[i]);
                 }
                 else
                 {
@@ -159,9 +159,9 @@ namespace BL
                     return null;
                 }
             }
-            mSumDataCache[(_3D_to_pixel, _width, _height)] = tmp_data;
+            mSumDataCache[(_3D_to_pixel, _width, _height)] = sum_data;
 
-            return tmp_data;
+            return sum_data;
         }
 
         public override async Task<double[]> GetDataAsync(CoordinateSystem _3D_to_pixel, int _width, int _height, bool _try_again)
@@ -175,14 +175,14 @@ namespace BL
                 return data;
             }
 
-            double[] tmp_data = new double[data_size];
+            double[] sum_data = new double[data_size];
 
             foreach (var cube in this.VolumeCubes)
             {
                 data = await cube.GetDataAsync(_3D_to_pixel, _width, _height, _try_again);
                 if (data != null)
                 {
-                    Parallel.For(0, data_size, i => tmp_data[i] += data[i]);
+                    Parallel.For(0, data_size, i => sum_data[i] += data[i]);
                 }
                 else
                 {
@@ -191,9 +191,9 @@ namespace BL
             }
 
             // When two awaits for the same view finish together, the later sum replaces the earlier.
-            mSumDataCache[(_3D_to_pixel, _width, _height)] = tmp_data;
+            mSumDataCache[(_3D_to_pixel, _width, _height)] = sum_data;
 
-            return tmp_data;
+            return sum_data;
         }
 
 
