@@ -19,12 +19,13 @@ namespace BL.Tests
         }
 
         /// <summary>
-        /// The framework as the start creates it, on a settings file whose watched changes go out at once.
+        /// The framework as the start creates it, on a settings file whose watched changes go out after a second (the
+        /// program's default is five): a file is read once its copy is finished, as a copy holds it locked until then.
         /// </summary>
         private DataFramework CreateFramework()
         {
             string settings = Path.Combine(mFolder, "settings.xml");
-            new Setup(settings).FolderRefreshTimeout = 0;
+            new Setup(settings).FolderRefreshTimeout = 1;
             return new DataFramework(settings);
         }
 

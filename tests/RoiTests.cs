@@ -84,8 +84,7 @@ namespace BL.Tests
 
         /// <summary>
         /// Contours change while a rebuild runs, then while another runs and the services are disposed: the older
-        /// rebuild's grid is disposed and not used, and so is a grid finished after Dispose. The rebuilds run on the
-        /// thread pool that the other tests share, with a gated one blocking a thread, so they wait as long as those do.
+        /// rebuild's grid is disposed and not used, and so is a grid finished after Dispose.
         /// </summary>
         [Fact]
         public void OverlappingRebuilds_KeepTheNewestGrid_AndDisposeTheOthers()
@@ -96,18 +95,18 @@ namespace BL.Tests
             var services = new RoiCalculationServices(roi, gated);
 
             roi.ContoursList = new IContour[0];
-            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 1, TimeSpan.FromSeconds(20)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 1, TimeSpan.FromSeconds(5)));
             roi.ContoursList = new IContour[0];
-            Assert.True(SpinWait.SpinUntil(() => services.ReconstructionAvailable, TimeSpan.FromSeconds(20)));
+            Assert.True(SpinWait.SpinUntil(() => services.ReconstructionAvailable, TimeSpan.FromSeconds(5)));
             gated.Gate.Release();
-            Assert.True(SpinWait.SpinUntil(() => gated.Made[0].Disposed, TimeSpan.FromSeconds(20)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made[0].Disposed, TimeSpan.FromSeconds(5)));
             Assert.Equal(2, services.CalculateVolume());
 
             roi.ContoursList = new IContour[0];
-            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 3, TimeSpan.FromSeconds(20)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.Count == 3, TimeSpan.FromSeconds(5)));
             services.Dispose();
             gated.Gate.Release();
-            Assert.True(SpinWait.SpinUntil(() => gated.Made.All(made => made.Disposed), TimeSpan.FromSeconds(20)));
+            Assert.True(SpinWait.SpinUntil(() => gated.Made.All(made => made.Disposed), TimeSpan.FromSeconds(5)));
             Assert.False(services.ReconstructionAvailable);
         }
 
@@ -121,8 +120,10 @@ namespace BL.Tests
 
             public IReconstructionService CreateReconstructionService()
             {
-                Made.Add(new GatedReconstruction { Number = Made.Count + 1, Gate = Made.Count % 2 == 0 ? Gate : null });
-                return Made.Last();
+                // The one made here is returned, not Made.Last(): a newer rebuild may add its own in between.
+                var made = new GatedReconstruction { Number = Made.Count + 1, Gate = Made.Count % 2 == 0 ? Gate : null };
+                Made.Add(made);
+                return made;
             }
 
             public void Initialize(IEnumerable<IEnumerable<Point3D>> _polylines, double _slice_thickness) => Gate?.Wait();
